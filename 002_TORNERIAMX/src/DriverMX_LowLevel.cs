@@ -1,0 +1,117 @@
+namespace TORNERIA.MX {
+    using System;
+    using ACTLLTLib;
+    using TORNERIA.Base;
+    using CmdRes = System.Int32;
+    using System.Windows.Forms;
+    using DeviceAddress = System.Int32;
+    using DeviceValue = System.Int32;
+
+    public partial class DriverMX : ActLLTClass
+    {
+        #region IActLLT
+        public int QClearMonitorSymbols()
+        {
+            return COM.S_OK;
+        }
+        /// <summary>
+        /// The handle comes from SymbolMap. A null symbol from Add is reported as E_FAIL with the
+        /// handle left at 0.
+        /// </summary>
+        public int QAddMonitorSymbol(string address, out int handle)
+        {
+            handle = 0;
+            var symbol = SymbolMap.Add(address);
+            if (symbol == null)
+                return COM.E_FAIL;
+            handle = symbol.Handle;
+            return COM.S_OK;
+        }
+        public int QRemoveMonitorSymbol(int handle)
+        {
+            return COM.S_OK;
+        }
+
+        public int QStartMonitor()
+        {
+            // Each call starts another monitor thread. The thread does not stop on its own.
+            var threadMonitor = new System.Threading.Thread(() => ThreadProcMonitor());
+            threadMonitor.Start();
+            return COM.S_OK;
+        }
+
+        public int QStopMonitor()
+        {
+            return COM.S_OK;
+        }
+        public int QSetEventHandler_DataChange(TORNERIA.Base.DelegateDataChange callback)
+        {
+            return COM.S_OK;
+        }
+
+        public TORNERIA.Base.DelegateDataChange DataChangeEventHandler { get; set; }
+
+        public int QGetAddressFromHandle(int handle, out string address)
+        {
+            address = string.Empty;
+            if (SymbolMap.ContainsKey(handle))
+            {
+                address = SymbolMap[handle].Address;
+                return COM.S_OK;
+            }
+            return COM.E_FAIL;
+        }
+        #endregion
+
+        #region Properties
+
+        public override int ActCpuType
+        {
+            get
+            {
+                return base.ActCpuType;
+            }
+            set
+            {
+                base.ActCpuType = value;
+            }
+        }
+
+        public override int ActNetworkNumber
+        {
+            get
+            {
+                return base.ActNetworkNumber;
+            }
+            set
+            {
+                base.ActNetworkNumber = value;
+            }
+        }
+
+        public override int ActStationNumber
+        {
+            get
+            {
+                return base.ActStationNumber;
+            }
+            set
+            {
+                base.ActStationNumber = value;
+            }
+        }
+
+        public override int ActTimeOut
+        {
+            get
+            {
+                return base.ActTimeOut;
+            }
+            set
+            {
+                base.ActTimeOut = value;
+            }
+        }
+        #endregion
+    }
+}

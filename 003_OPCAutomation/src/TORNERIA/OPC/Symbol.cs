@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace TORNERIA.OPC
+{
+    internal abstract class Symbol
+    {
+        /// <summary>
+        /// Shared by every Symbol subclass, so handles are unique across the whole process and
+        /// start at 1.
+        /// </summary>
+        private static int _counter = 0;
+        protected static int CreateHandle()
+        {
+            // Not thread-safe; concurrent construction could hand out the same handle twice.
+            return ++_counter;
+        }
+
+        public int Handle { get; set; }
+        public string Address { get; set; }
+        public int ByteIndex { get; set; }
+        public int? BitIndex { get; set; }
+        public object OldValue { get; set; }
+
+        /// <summary>
+        /// Returns null for every address, so SymbolMap.Add(string) dereferences null on
+        /// temp.Handle.
+        /// </summary>
+        public static Symbol CreateSymbol(string address)
+        {
+            return null;
+        }
+
+        public Symbol(string address)
+        {
+            if (string.IsNullOrEmpty(address))
+                throw new ArgumentNullException();
+
+            // Handle is taken before Address is set, so a throwing constructor never consumes a
+            // handle.
+            this.Handle = CreateHandle();
+            this.Address = address;
+        }
+
+        public virtual object ReadNewValue(DriverOPC driver)
+        {
+            return null;
+        }
+    }
+
+    internal class SymbolMap : Dictionary<int, Symbol>
+    {
+        public bool Add(Symbol symbol)
+        {
+            // Duplicates are detected by handle only; two symbols with the same address are both
+            // accepted.
+            if (this.ContainsKey(symbol.Handle))
+                return false;
+            else
+            {
+                this.Add(symbol.Handle, symbol);
+                return true;
+            }
+        }
+
+        public Symbol Add(string address)
+        {
+            // Address match is ordinal and case-sensitive.
+            var count = this.Where(x => x.Value.Address == address).Count();
+            if (count > 0)
+                return null;
+
+            var temp = Symbol.CreateSymbol(address);
+            this.Add(temp.Handle, temp);
+            return temp;
+        }
+    }
+}
