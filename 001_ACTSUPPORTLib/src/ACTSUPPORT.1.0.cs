@@ -145,4 +145,49 @@ namespace ACTSUPPORTLib
         [System.Runtime.InteropServices.DispId(1)]
         new int GetErrorMessage([System.Runtime.InteropServices.In] int lErrorCode, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr)] out string lpszErrorMessage);
     }
+
+    [System.Runtime.InteropServices.ComImport,
+    System.Runtime.InteropServices.TypeLibType((short)4096),
+    System.Runtime.InteropServices.InterfaceType((short)2),
+    System.Runtime.InteropServices.Guid("5713F0A6-6F4A-11D5-9315-009099244EFD")]
+    public interface _IActSupportEvents
+    {
+    }
+
+    [System.Runtime.InteropServices.ComImport,
+    System.Runtime.InteropServices.TypeLibType((short)4096),
+    System.Runtime.InteropServices.InterfaceType((short)2),
+    System.Runtime.InteropServices.Guid("5713F0A3-6F4A-11D5-9315-009099244EFD")]
+    public interface _IActMLSupportEvents
+    {
+    }
+
+    /// <summary>
+    /// The source interfaces have no events, so their event interfaces declare none.
+    /// </summary>
+    [System.Runtime.InteropServices.ComVisible(false),
+    System.Runtime.InteropServices.TypeLibType((short)16)]
+    public interface _IActSupportEvents_Event
+    {
+    }
+
+    [System.Runtime.InteropServices.ComVisible(false),
+    System.Runtime.InteropServices.TypeLibType((short)16)]
+    public interface _IActMLSupportEvents_Event
+    {
+    }
+
+    [System.Runtime.InteropServices.ComImport,
+    System.Runtime.InteropServices.Guid("8716604D-710B-11D5-9318-009099244EFD"),
+    System.Runtime.InteropServices.CoClass(typeof(ActSupportClass))]
+    public interface ActSupport : IActSupport3
+    {
+    }
+
+    [System.Runtime.InteropServices.ComImport,
+    System.Runtime.InteropServices.Guid("8716604B-710B-11D5-9318-009099244EFD"),
+    System.Runtime.InteropServices.CoClass(typeof(ActMLSupportClass))]
+    public interface ActMLSupport : IActMLSupport3
+    {
+    }
 }

@@ -6,7 +6,7 @@ namespace TORNERIA.MX
     /// </summary>
     [System.Runtime.InteropServices.Guid("32F1E380-57F8-43C6-B5CC-E8CFFC8E43B4")]
     [System.Runtime.InteropServices.InterfaceType(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsDual)]
-    public interface IDriverMX : TORNERIA.Base.IBaseDriver
+    public partial interface IDriverMX : TORNERIA.Base.IBaseDriver
     {
 
 		[System.Runtime.InteropServices.DispId(1)]
@@ -39,7 +39,7 @@ namespace TORNERIA.MX
     /// </summary>
 	[System.Runtime.InteropServices.Guid("AD5FF78A-A08E-4B36-A46E-35FB71042EB6")]
 	[System.Runtime.InteropServices.InterfaceType(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsDual)]
-	public interface ILsDriverMX : IDriverMX, TORNERIA.Base.IBaseDriver
+	public partial interface ILsDriverMX : IDriverMX, TORNERIA.Base.IBaseDriver
     {
 
 		/// <summary>

@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using TORNERIA.Base;
 using Base.Utility;
+using Microsoft.VisualStudio;
 using ACTSUPPORTLib;
 
 namespace TORNERIA.MX
@@ -89,7 +90,7 @@ namespace TORNERIA.MX
         {
             err = LsErrorCode.NoError;
             hr = QConnect(cpuType);
-            if (hr == COM.S_OK)
+            if (hr == VSConstants.S_OK)
             {
                 err = LsErrorCode.NoError;
                 return;
@@ -97,10 +98,18 @@ namespace TORNERIA.MX
             err = LsErrorCode.VendorSpecificFailure;
         }
 
+        /// <summary>
+        /// Closes the connection to the CPU.
+        /// </summary>
+        public void Dispose()
+        {
+            Close();
+        }
+
         public LsErrorCode LsDisconnect(ref int hr)
         {
             hr = QDisconnect();
-            if (hr != COM.S_OK)
+            if (hr != VSConstants.S_OK)
             {
                 return LsErrorCode.VendorSpecificFailure;
             }

@@ -35,6 +35,24 @@ namespace TORNERIA.MX {
         /// </summary>
         SymbolMap SymbolMap;
 
+        /// <summary>
+        /// Devices as MX Component names them: X, Y, B, W, SB and SW are numbered in hexadecimal,
+        /// the rest in decimal.
+        /// </summary>
+        public DriverMX()
+        {
+            SymbolMap = new SymbolMap();
+            mutex = new object();
+            m_ActSupport = new ActSupportClass();
+            _setBitwiseRangeAddress = new HashSet<string> { "X", "Y", "M", "L", "F", "V", "B", "SM", "SB" };
+            _setAdditionalBitDevice = new HashSet<string> { "TS", "TC", "CS", "CC", "FX", "FY" };
+            _setDecimalAddressing = new HashSet<string> { "M", "L", "F", "V", "SM", "D", "R", "SD", "ZR", "TS", "TC", "TN", "CS", "CC", "CN", "C", "FX", "FY", "FD" };
+            _setRandomAccessibleDevice = new HashSet<string>(_setBitwiseRangeAddress) { "D", "W", "R", "SD", "SW", "ZR", "TN", "CN" };
+            _setAllDevice = new HashSet<string>(_setRandomAccessibleDevice) { "C", "FD" };
+            _setAllDevice.UnionWith(_setAdditionalBitDevice);
+            OnDeviceStatus += OnDeviceStatusHandler;
+        }
+
         public int QDialogGetCpuType(out MxCpuType cpuType)
         {
             // Q25CPU is the radio button selected when the dialog opens. If the dialog is
@@ -47,9 +65,9 @@ namespace TORNERIA.MX {
             if (cpuType_result != null)
             {
                 cpuType = (MxCpuType)cpuType_result;
-                return COM.S_OK;
+                return VSConstants.S_OK;
             }
-            return COM.E_FAIL;
+            return VSConstants.E_FAIL;
         }
 
         #region CPU type
@@ -226,7 +244,7 @@ namespace TORNERIA.MX {
                 int data;
                 var hr = GetDevice(deviceType + "0", out data);
                 Verbosity = wv;
-                return hr == COM.S_OK;
+                return hr == VSConstants.S_OK;
             }
             catch (Exception)
             {
@@ -391,7 +409,7 @@ namespace TORNERIA.MX {
         public void LsReadDevice(ref int hr, ref LsErrorCode nErrCode, string addressT, DeviceAddress byteIndex, int byteLength, System.IntPtr hBuffer)
         {
             nErrCode = LsErrorCode.NoError;
-            hr = COM.E_FAIL;
+            hr = VSConstants.E_FAIL;
             System.Diagnostics.Trace.WriteLine(string.Format("LsReadDevice({0}, {1}, {2})", addressT, byteIndex, byteLength));
             var bBitDevice = BitDevice_p(addressT);
             var bBitwiseRange = BitwiseRangeAddressableDevice_p(addressT);
@@ -473,7 +491,7 @@ namespace TORNERIA.MX {
         public void LsWriteDevice(ref int hr, string addressT, DeviceAddress byteIndex, int byteLength, IntPtr hBuffer, ref LsErrorCode nErrCode)
         {
             nErrCode = LsErrorCode.NoError;
-            hr = COM.E_FAIL;
+            hr = VSConstants.E_FAIL;
 
             System.Diagnostics.Trace.WriteLine(string.Format("LsWriteDevice({0}, {1}, {2})", addressT, byteIndex, byteLength));
             var bBitDevice = BitDevice_p(addressT);
@@ -678,7 +696,7 @@ namespace TORNERIA.MX {
         public LsErrorCode LsDialogGetCpuType(ref int hr, out MxCpuType cpuType)
         {
             hr = QDialogGetCpuType(out cpuType);
-            if (!LsErrorHandler.Succeeded(hr))
+            if (!ErrorHandler.Succeeded(hr))
             {
                 return LsErrorCode.VendorSpecificFailure;
             }
@@ -688,7 +706,7 @@ namespace TORNERIA.MX {
         public LsErrorCode LsGetVendorSpecificErrorString(int errorCode, out string errorString)
         {
             int hr = QGetErrorString(errorCode, out errorString);
-            if (!LsErrorHandler.Succeeded(hr))
+            if (!ErrorHandler.Succeeded(hr))
             {
                 return LsErrorCode.VendorSpecificFailure;
             }

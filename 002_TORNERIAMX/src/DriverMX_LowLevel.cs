@@ -2,6 +2,7 @@ namespace TORNERIA.MX {
     using System;
     using ACTLLTLib;
     using TORNERIA.Base;
+    using Microsoft.VisualStudio;
     using CmdRes = System.Int32;
     using System.Windows.Forms;
     using DeviceAddress = System.Int32;
@@ -12,7 +13,9 @@ namespace TORNERIA.MX {
         #region IActLLT
         public int QClearMonitorSymbols()
         {
-            return COM.S_OK;
+            lock (mutex)
+                SymbolMap.Clear();
+            return VSConstants.S_OK;
         }
         /// <summary>
         /// The handle comes from SymbolMap. A null symbol from Add is reported as E_FAIL with the
@@ -23,30 +26,34 @@ namespace TORNERIA.MX {
             handle = 0;
             var symbol = SymbolMap.Add(address);
             if (symbol == null)
-                return COM.E_FAIL;
+                return VSConstants.E_FAIL;
             handle = symbol.Handle;
-            return COM.S_OK;
+            return VSConstants.S_OK;
         }
         public int QRemoveMonitorSymbol(int handle)
         {
-            return COM.S_OK;
+            lock (mutex)
+                return SymbolMap.Remove(handle) ? VSConstants.S_OK : VSConstants.E_FAIL;
         }
 
         public int QStartMonitor()
         {
-            // Each call starts another monitor thread. The thread does not stop on its own.
+            // Each call starts another monitor thread. QStopMonitor ends them all.
+            _may_exit = false;
             var threadMonitor = new System.Threading.Thread(() => ThreadProcMonitor());
             threadMonitor.Start();
-            return COM.S_OK;
+            return VSConstants.S_OK;
         }
 
         public int QStopMonitor()
         {
-            return COM.S_OK;
+            _may_exit = true;
+            return VSConstants.S_OK;
         }
         public int QSetEventHandler_DataChange(TORNERIA.Base.DelegateDataChange callback)
         {
-            return COM.S_OK;
+            DataChangeEventHandler = callback;
+            return VSConstants.S_OK;
         }
 
         public TORNERIA.Base.DelegateDataChange DataChangeEventHandler { get; set; }
@@ -57,9 +64,9 @@ namespace TORNERIA.MX {
             if (SymbolMap.ContainsKey(handle))
             {
                 address = SymbolMap[handle].Address;
-                return COM.S_OK;
+                return VSConstants.S_OK;
             }
-            return COM.E_FAIL;
+            return VSConstants.E_FAIL;
         }
         #endregion
 

@@ -4,14 +4,16 @@ namespace TORNERIA.MX {
     using System.Linq;
     using System.Windows.Forms;
     using TORNERIA.Base;
+    using Microsoft.VisualStudio;
     using CmdRes = System.Int32;
 
     public partial class DriverMX
     {
         object mutex;
+        bool _may_exit;
 
         /// <summary>
-        /// Polls every mapped symbol about every 100 ms, forever, and only the values reported as
+        /// Polls every mapped symbol about every 100 ms until QStopMonitor, and only the values reported as
         /// changed are passed to the callback. The sleep happens while the lock is held, so other
         /// users of mutex wait through it.
         /// </summary>
@@ -21,7 +23,7 @@ namespace TORNERIA.MX {
             {
                 MessageBox.Show("Entering monitor cycle");
 
-                for (;;)
+                while (!_may_exit)
                 {
                     lock (mutex)
                     { 
@@ -67,7 +69,7 @@ namespace TORNERIA.MX {
             // title.
             var stackTrace = new System.Diagnostics.StackTrace(0, true);
             var methodName = stackTrace.GetFrames()[1].GetMethod().Name;
-            if (hr == COM.S_OK)
+            if (hr == VSConstants.S_OK)
             {
                 if (Verbosity == MessageBoxVerbosity.SHOW_ALL && messageProgress != null)
                 {
@@ -84,7 +86,7 @@ namespace TORNERIA.MX {
                 {
                     string message;
                     var rcode = QGetErrorString(hr, out message);
-                    if (rcode != COM.S_OK)
+                    if (rcode != VSConstants.S_OK)
                     {
                         MessageBox.Show("Some problem for COM interfaces.", methodName);
                         return hr;

@@ -10,21 +10,16 @@ namespace TORNERIA.MX {
     /// Surface of the driver as seen by the host. The Q-prefixed methods return the control's raw
     /// result codes.
     /// </summary>
-    public interface ILsDriverMX
+    public partial interface ILsDriverMX
     {
         #region System functions
         string ModuleName { get; }
-        MessageBoxVerbosity Verbosity { get; set; }
         bool Connected { get; }
         #endregion
 
         #region Connection
         #region Ether
         int Open();
-
-        void LsConnect(ref int hr, MxCpuType cpuType, ref LsErrorCode err);
-
-        LsErrorCode LsDisconnect(ref int hr);
         #endregion
         #endregion
 

@@ -51,8 +51,44 @@ namespace TORNERIA.MX
         /// <returns>if failed, it returns null.</returns>
         public static Symbol CreateSymbol(string address)
 		{
-			return null;
+			if (String.IsNullOrEmpty(address) || !SymbolDevice.AddressRegex.IsMatch(address))
+				return null;
+			return new SymbolDevice(address);
 		}
+    }
+
+    /// <summary>
+    /// A device and its number as MX Component writes them, with an optional bit of its value:
+    /// "D50" reads D50, "D50.3" bit 3 of D50.
+    /// </summary>
+    class SymbolDevice : Symbol
+    {
+        internal static readonly System.Text.RegularExpressions.Regex AddressRegex =
+            new System.Text.RegularExpressions.Regex(@"^([A-Z]+[0-9][0-9A-F]*)(?:\.([0-9]|1[0-5]))?$");
+
+        public SymbolDevice(string address) : base(address)
+        {
+            var match = AddressRegex.Match(address);
+            if (match.Groups[2].Success)
+                BitIndex = Convert.ToInt32(match.Groups[2].Value);
+        }
+
+        /// <summary>
+        /// Returns null when the read fails or the value equals the last one read.
+        /// </summary>
+        public override object ReadNewValue(DriverMX driver)
+        {
+            int value;
+            if (driver.GetDevice(Address.Split('.')[0], out value) != 0)
+                return null;
+            if (BitIndex != null)
+                value = (value >> (int)BitIndex) & 1;
+
+            if (OldValue != null && OldValue.Equals(value))
+                return null;
+            OldValue = value;
+            return value;
+        }
     }
 
     class SymbolMap : Dictionary<int, Symbol>

@@ -46,22 +46,30 @@ namespace TORNERIA.S7
         MessageBoxVerbosity _verbosity;
         bool _connected;
 
+        public DriverS7()
+        {
+            SymbolMap = new SymbolMap();
+            mutex = new object();
+
+            this.ConnectionError += OnConnectionError;
+            this.PLCSimStateChanged += OnStateChanged;
+            this.ScanModeChanged += OnScanModeChanged;
+            this.ScanFinished += OnScanFinished;
+        }
+
         #region monitor
 
         /// <summary>
-        /// Polls every symbol about every 100 ms for ever and pushes only changed values to
-        /// DataChangeEventHandler in one batch per pass.
+        /// Polls every symbol about every 100 ms until QStopMonitor and pushes only changed values
+        /// to DataChangeEventHandler in one batch per pass.
         /// </summary>
         void ThreadProcMonitor()
         {
-            // Nothing in the loop reads this flag.
-            _may_exit = false;
-
             try
             {
                 System.Windows.Forms.MessageBox.Show("Entering monitor cycle");
 
-                while( true )
+                while( !_may_exit )
                 {
                     bool lockTaken = false;
 
@@ -185,11 +193,12 @@ namespace TORNERIA.S7
         }
         #endregion
         #region IPrsimScript
-        /// <summary>
-        /// Returns success without changing the map.
-        /// </summary>
         public int QClearMonitorSymbols()
         {
+            lock( mutex )
+            {
+                SymbolMap.Clear();
+            }
             return LSP_S_OK;
         }
 
@@ -210,20 +219,21 @@ namespace TORNERIA.S7
             return LSP_S_OK;
         }
 
-        /// <summary>
-        /// Returns success without removing the symbol.
-        /// </summary>
         public int QRemoveMonitorSymbol( int handle )
         {
-            return LSP_S_OK;
+            lock( mutex )
+            {
+                return SymbolMap.Remove(handle) ? LSP_S_OK : LSP_E_FAIL;
+            }
         }
 
         /// <summary>
         /// Each call starts a new polling thread; the thread is foreground, so it keeps the process
-        /// alive.
+        /// alive until QStopMonitor.
         /// </summary>
         public int QStartMonitor()
         {
+            _may_exit = false;
             var threadMonitor = new System.Threading.Thread(() => { ThreadProcMonitor(); });
             threadMonitor.Start();
 
@@ -231,19 +241,17 @@ namespace TORNERIA.S7
         }
 
         /// <summary>
-        /// Returns success without stopping the thread.
+        /// Every running monitor thread ends after its current pass.
         /// </summary>
         public int QStopMonitor()
         {
+            _may_exit = true;
             return LSP_S_OK;
         }
 
-        /// <summary>
-        /// Returns success without storing callback; assign DataChangeEventHandler to receive
-        /// changes.
-        /// </summary>
         public int QSetEventHandler_DataChange( DelegateDataChange callback )
         {
+            this.DataChangeEventHandler = callback;
             return LSP_S_OK;
         }
 
@@ -506,8 +514,7 @@ namespace TORNERIA.S7
             {
                 m_errorCodeBook = new Dictionary<uint, Tuple<string, string>>();
 
-                // The first entry's text says byte index although its name says bit index.
-                m_errorCodeBook.Add((uint)2147746309, new Tuple<string, string>("PS_E_BADBITNDX", "Byte index is invalid"));
+                m_errorCodeBook.Add((uint)2147746309, new Tuple<string, string>("PS_E_BADBITNDX", "Bit index is invalid"));
                 m_errorCodeBook.Add((uint)2147746306, new Tuple<string, string>("PS_E_BADBYTECOUNT", "Size of data array is invalid for given start byte index"));
                 m_errorCodeBook.Add((uint)2147746305, new Tuple<string, string>("PS_E_BADBYTENDX", "Byte index is invalid"));
                 m_errorCodeBook.Add((uint)2147746310, new Tuple<string, string>("PS_E_BADTYPE", "Invalid data type"));

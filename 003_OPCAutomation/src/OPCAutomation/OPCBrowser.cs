@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 namespace OPCAutomation
 {
 	[Guid("28E68F94-8D75-11D1-8DC3-3C302A000000")]
-	[TypeIdentifier]
 
 	[ComImport]
 	public interface OPCBrowser : IEnumerable

@@ -12,7 +12,6 @@ namespace OPCAutomation
 	[Guid("28E68F99-8D75-11D1-8DC3-3C302A000000")]
 
 	[DefaultMember("Value")]
-	[TypeIdentifier]
 
 	[ComImport]
 	public interface OPCItem

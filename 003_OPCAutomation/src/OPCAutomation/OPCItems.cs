@@ -9,7 +9,6 @@ namespace OPCAutomation
 	[Guid("28E68F98-8D75-11D1-8DC3-3C302A000000")]
 
 	[DefaultMember("Item")]
-	[TypeIdentifier]
 
 	[ComImport]
 	public interface OPCItems : IEnumerable

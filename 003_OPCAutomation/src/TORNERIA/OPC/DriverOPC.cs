@@ -36,6 +36,7 @@ namespace TORNERIA.OPC
         GroupDictionary = new Dictionary<string, OPCGroup>();
 
         object mutex = new object();
+        bool _may_exit;
 
         DIOPCGroupEvent_AsyncCancelCompleteEventHandler
             GroupEventRaw_AsyncCancelComplete ;
@@ -57,15 +58,15 @@ namespace TORNERIA.OPC
         /// <summary>
         /// Poll loop for monitored symbols, waking every 100 ms. Each pass collects the symbols
         /// whose ReadNewValue returns non-null. It reports them in one DataChangeEventHandler call,
-        /// with parallel handle and value arrays. The loop has no exit; it ends only by exception,
-        /// which is rethrown on this worker thread.
+        /// with parallel handle and value arrays. The loop ends after QStopMonitor, or by an
+        /// exception, which is rethrown on this worker thread.
         /// </summary>
         private void ThreadProcMonitor()  // thread procedure
         {
             MessageBox.Show("Entering monitor cycle");
             try
             {
-                while (true)
+                while (!_may_exit)
                 {
                     // Holding mutex for the whole pass keeps the read and the callback in one
                     // atomic step for other code that takes the same lock.
@@ -141,6 +142,8 @@ namespace TORNERIA.OPC
 
         public int QClearMonitorSymbols()
         {
+            lock (mutex)
+                SymbolMap.Clear();
             return VSConstants.S_OK;
         }
 
@@ -163,13 +166,15 @@ namespace TORNERIA.OPC
 
         public int QRemoveMonitorSymbol(int handle)
         {
-            return VSConstants.S_OK;
+            lock (mutex)
+                return SymbolMap.Remove(handle) ? VSConstants.S_OK : VSConstants.E_FAIL;
         }
 
         public int QStartMonitor()
         {
             // Every call starts a new monitor thread. Calling this twice runs two polling loops at
-            // the same time.
+            // the same time. QStopMonitor ends them all.
+            _may_exit = false;
             Thread worker = new Thread( ()=>ThreadProcMonitor());
             worker.Start();
             return VSConstants.S_OK;
@@ -177,12 +182,14 @@ namespace TORNERIA.OPC
 
         public int QStopMonitor()
         {
+            _may_exit = true;
             return VSConstants.S_OK;
         }
 
         public int QSetEventHandler_DataChange(
             TORNERIA.Base.DelegateDataChange callback)
         {
+            DataChangeEventHandler = callback;
             return VSConstants.S_OK;
         }
 
@@ -252,7 +259,7 @@ namespace TORNERIA.OPC
             try
             {
                 OPCAutomation.OPCBrowser browser = KepServer.CreateBrowser();
-                string organization = browser.Organization;
+                int organization = browser.Organization;
 
                 browser.MoveToRoot();
                 string currentPos = browser.CurrentPosition;
@@ -737,6 +744,31 @@ namespace TORNERIA.OPC
 
             groups = GroupDictionary.Select(x => x.Key).ToArray();
             return VSConstants.S_OK;
+        }
+
+        /// <summary>
+        /// Adds the named group to the server, forwards its data changes to KepGroup_DataChange
+        /// and keeps it in GroupDictionary.
+        /// </summary>
+        public int QCreateGroup(
+            out string error,
+            string groupName,
+            out OPCGroup group)
+        {
+            error = null;
+            group = null;
+            try
+            {
+                group = this.OPCGroups.Add(groupName);
+                group.DataChange += KepGroup_DataChange;
+                GroupDictionary[groupName] = group;
+                return VSConstants.S_OK;
+            }
+            catch (System.Exception exc)
+            {
+                error = string.Format("{0}\r\n{1}", exc.Message, exc.StackTrace);
+                return ShowErrorMessageOnDemand(error);
+            }
         }
 
         public int QGetAllGroups(

@@ -21,6 +21,12 @@ namespace TORNERIA.OPC
     /// native boundary.
     /// </summary>
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate void DelegateTesterBSTR([In][MarshalAs(UnmanagedType.BStr)] string str);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate void DelegateTesterVARIANT([In][MarshalAs(UnmanagedType.BStr)] string name, [In] ref object obj);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     public delegate void DelegateTesterVARIANT2([In] ref object obj1, [In] ref object obj2);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]

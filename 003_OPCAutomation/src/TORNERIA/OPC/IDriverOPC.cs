@@ -25,7 +25,7 @@ namespace TORNERIA.OPC
         /// serverType is the ProgID of the server to connect to; ip selects the host machine.
         /// </summary>
         [DispId(3)]
-        int QConnect(out string error, string ip, string serverType);
+        int QConnect(out string error, string serverType, string ip);
         [DispId(4)]
         int QDisconnect(out string error);
         [DispId(5)]

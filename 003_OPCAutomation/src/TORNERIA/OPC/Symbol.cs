@@ -24,12 +24,11 @@ namespace TORNERIA.OPC
         public object OldValue { get; set; }
 
         /// <summary>
-        /// Returns null for every address, so SymbolMap.Add(string) dereferences null on
-        /// temp.Handle.
+        /// The address is an item name of the driver's group.
         /// </summary>
         public static Symbol CreateSymbol(string address)
         {
-            return null;
+            return new SymbolItem(address);
         }
 
         public Symbol(string address)
@@ -46,6 +45,33 @@ namespace TORNERIA.OPC
         public virtual object ReadNewValue(DriverOPC driver)
         {
             return null;
+        }
+    }
+
+    internal class SymbolItem : Symbol
+    {
+        public SymbolItem(string address) : base(address)
+        {
+        }
+
+        /// <summary>
+        /// Reads the item as LsReadDeviceHelper does; returns null when it cannot be read or its
+        /// value equals the last one read.
+        /// </summary>
+        public override object ReadNewValue(DriverOPC driver)
+        {
+            OPCAutomation.OPCItem item;
+            string error;
+            if (Microsoft.VisualStudio.ErrorHandler.Failed(driver.QGetOPCItem2(out error, driver.LsOpcGroup, this.Address, out item)))
+                return null;
+
+            object value, quality, timestamp;
+            item.Read((int)OPCAutomation.OPCDataSource.OPCDevice, out value, out quality, out timestamp);
+            if (this.OldValue != null && this.OldValue.Equals(value))
+                return null;
+
+            this.OldValue = value;
+            return value;
         }
     }
 
