@@ -16,11 +16,11 @@ namespace ACTSUPPORTLib
         };
 
         /// <summary>
-        /// 0 with the text of a known code; nonzero, with no text, for any other code.
+        /// 0 with the text of a known code; E_FAIL, with no text, for any other code.
         /// </summary>
         public virtual int GetErrorMessage(int lErrorCode, out string lpszErrorMessage)
         {
-            return Messages.TryGetValue(lErrorCode, out lpszErrorMessage) ? 0 : 1;
+            return Messages.TryGetValue(lErrorCode, out lpszErrorMessage) ? 0 : unchecked((int)0x80004005);
         }
     }
 }

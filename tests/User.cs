@@ -1,0 +1,166 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Base.Utility;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TORNERIA.Tests
+{
+    /// <summary>
+    /// Plays the user in front of the drivers: a thread that watches the open forms, notes the
+    /// text of each message box and closes it, and answers each FormRadioSelector with Answer
+    /// (OK by default).
+    /// </summary>
+    static class User
+    {
+        static readonly List<string> _seen = new List<string>();
+        static readonly HashSet<Form> _answered = new HashSet<Form>();
+
+        public static Action<FormRadioSelector> Answer;
+
+        static User()
+        {
+            new Thread(Watch) { IsBackground = true }.Start();
+        }
+
+        public static void Start()
+        {
+        }
+
+        static void Watch()
+        {
+            for (;;)
+            {
+                Thread.Sleep(20);
+                Form[] forms;
+                try
+                {
+                    forms = Application.OpenForms.Cast<Form>().Where(f => !_answered.Contains(f)).ToArray();
+                }
+                catch (InvalidOperationException)
+                {
+                    continue;
+                }
+                foreach (var form in forms)
+                {
+                    _answered.Add(form);
+                    var selector = form as FormRadioSelector;
+                    var text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                    lock (_seen)
+                        _seen.Add(text == null ? form.Text : (string)text.GetValue(form));
+                    form.BeginInvoke(new Action(() =>
+                    {
+                        if (selector == null)
+                            form.Close();
+                        else if (Answer != null)
+                            Answer(selector);
+                        else
+                            selector.AcceptButton.PerformClick();
+                    }));
+                }
+            }
+        }
+
+        public static void Forget()
+        {
+            lock (_seen)
+                _seen.Clear();
+        }
+
+        /// <summary>
+        /// Waits until a box whose text holds the given text has been seen.
+        /// </summary>
+        public static bool Saw(string text, int milliseconds = 5000)
+        {
+            for (var waited = 0; waited < milliseconds; waited += 20)
+            {
+                lock (_seen)
+                    if (_seen.Any(s => s != null && s.Contains(text)))
+                        return true;
+                Thread.Sleep(20);
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// The radio buttons of a dialog, and the text of the one checked.
+        /// </summary>
+        public static string[] Choices(Control control, out string chosen)
+        {
+            var buttons = new List<RadioButton>();
+            var pending = new Stack<Control>(new[] { control });
+            while (pending.Count > 0)
+            {
+                var c = pending.Pop();
+                var rb = c as RadioButton;
+                if (rb != null)
+                    buttons.Add(rb);
+                foreach (Control child in c.Controls)
+                    pending.Push(child);
+            }
+            var checkedButton = buttons.FirstOrDefault(b => b.Checked);
+            chosen = checkedButton == null ? null : checkedButton.Text;
+            return buttons.Select(b => b.Text).ToArray();
+        }
+
+        /// <summary>
+        /// Waits until the condition holds, or the time is up.
+        /// </summary>
+        public static bool Until(Func<bool> condition, int milliseconds = 5000)
+        {
+            for (var waited = 0; waited < milliseconds; waited += 20)
+            {
+                if (condition())
+                    return true;
+                Thread.Sleep(20);
+            }
+            return condition();
+        }
+    }
+
+    /// <summary>
+    /// What a driver's data-change callback received, by handle.
+    /// </summary>
+    class Changes
+    {
+        readonly List<KeyValuePair<int, object>> _received = new List<KeyValuePair<int, object>>();
+
+        public void Callback(int count, ref object handles, ref object values)
+        {
+            var h = (int[])handles;
+            var v = (object[])values;
+            lock (_received)
+                for (var i = 0; i < count; ++i)
+                    _received.Add(new KeyValuePair<int, object>(h[i], v[i]));
+        }
+
+        public bool Arrived(int handle, object value, int milliseconds = 5000)
+        {
+            return User.Until(() =>
+            {
+                lock (_received)
+                    return _received.Any(r => r.Key == handle && Equals(r.Value, value));
+            }, milliseconds);
+        }
+
+        public void Clear()
+        {
+            lock (_received)
+                _received.Clear();
+        }
+
+        public int Count
+        {
+            get
+            {
+                lock (_received)
+                    return _received.Count;
+            }
+        }
+    }
+}
