@@ -48,20 +48,28 @@ namespace TORNERIA.Tests
                 }
                 foreach (var form in forms)
                 {
-                    _answered.Add(form);
                     var selector = form as FormRadioSelector;
                     var text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                    try
+                    {
+                        form.BeginInvoke(new Action(() =>
+                        {
+                            if (selector == null)
+                                form.Close();
+                            else if (Answer != null)
+                                Answer(selector);
+                            else
+                                selector.AcceptButton.PerformClick();
+                        }));
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // Its window is not made yet: answer it on a later look.
+                        continue;
+                    }
+                    _answered.Add(form);
                     lock (_seen)
                         _seen.Add(text == null ? form.Text : (string)text.GetValue(form));
-                    form.BeginInvoke(new Action(() =>
-                    {
-                        if (selector == null)
-                            form.Close();
-                        else if (Answer != null)
-                            Answer(selector);
-                        else
-                            selector.AcceptButton.PerformClick();
-                    }));
                 }
             }
         }
@@ -73,18 +81,25 @@ namespace TORNERIA.Tests
         }
 
         /// <summary>
-        /// Waits until a box whose text holds the given text has been seen.
+        /// Waits until a box whose text holds the given text has been seen, and no form is open
+        /// any more: Mono's Windows Forms may fail when two threads show one at the same time.
         /// </summary>
         public static bool Saw(string text, int milliseconds = 5000)
         {
-            for (var waited = 0; waited < milliseconds; waited += 20)
+            return Until(() =>
             {
                 lock (_seen)
-                    if (_seen.Any(s => s != null && s.Contains(text)))
-                        return true;
-                Thread.Sleep(20);
-            }
-            return false;
+                    if (!_seen.Any(s => s != null && s.Contains(text)))
+                        return false;
+                try
+                {
+                    return Application.OpenForms.Count == 0;
+                }
+                catch (InvalidOperationException)
+                {
+                    return false;
+                }
+            }, milliseconds);
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 // Stand-in for Siemens' S7ProSim COM component and the S7-PLCSIM process behind it (neither can be
 // had here): a simulated S7 CPU in this process. Not the vendor's code.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -98,12 +99,22 @@ namespace S7PROSIMLib
         }
 
         /// <summary>
-        /// Notifications come from another thread, as they do from the separate PLCSIM process.
+        /// Notifications come in order from one other thread, as they do from the separate
+        /// PLCSIM process.
         /// </summary>
+        static readonly BlockingCollection<Action> Notifications = StartNotifying();
+
+        static BlockingCollection<Action> StartNotifying()
+        {
+            var notifications = new BlockingCollection<Action>();
+            new Thread(() => { foreach (var notify in notifications.GetConsumingEnumerable()) notify(); }) { IsBackground = true }.Start();
+            return notifications;
+        }
+
         static void Notify(Delegate handler, string value)
         {
             if (handler != null)
-                ThreadPool.QueueUserWorkItem(_ => handler.DynamicInvoke(value));
+                Notifications.Add(() => handler.DynamicInvoke(value));
         }
 
         public virtual void Connect()
