@@ -108,15 +108,15 @@ namespace TORNERIA.Tests
         public static string[] Choices(Control control, out string chosen)
         {
             var buttons = new List<RadioButton>();
-            var pending = new Stack<Control>(new[] { control });
+            var pending = new Queue<Control>(new[] { control });
             while (pending.Count > 0)
             {
-                var c = pending.Pop();
+                var c = pending.Dequeue();
                 var rb = c as RadioButton;
                 if (rb != null)
                     buttons.Add(rb);
                 foreach (Control child in c.Controls)
-                    pending.Push(child);
+                    pending.Enqueue(child);
             }
             var checkedButton = buttons.FirstOrDefault(b => b.Checked);
             chosen = checkedButton == null ? null : checkedButton.Text;
