@@ -158,8 +158,8 @@ namespace TORNERIA.Tests
             Assert.Equal("opc_te", chosen);
             Assert.Equal("opc_te", topic);
             Assert.Equal("opc_te", driver.DefaultAccessPath);
-            driver.LsWriteDeviceHelper("Counts[2][1]", 9);
-            Assert.Equal((sbyte)9, driver.LsReadDeviceHelper("Counts[2][1]"));
+            driver.LsWriteDeviceHelper("Device1.Counts[2][1]", 9);
+            Assert.Equal((sbyte)9, driver.LsReadDeviceHelper("Device1.Counts[2][1]"));
         }
 
         [Fact]

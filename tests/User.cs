@@ -25,6 +25,8 @@ namespace TORNERIA.Tests
 
         static User()
         {
+            // Loads the fonts once, before the drivers' threads open their boxes.
+            new Form().Dispose();
             new Thread(Watch) { IsBackground = true }.Start();
         }
 

@@ -5,8 +5,8 @@ using System.Windows.Forms;
 namespace Base.Utility
 {
     /// <summary>
-    /// A modal dialog with one radio button per value of an enum type or per string, and OK and
-    /// Cancel.
+    /// A modal dialog with one radio button per value of an enum type or per string, the first
+    /// checked, and OK and Cancel.
     /// </summary>
     public class FormRadioSelector : Form
     {
@@ -27,7 +27,7 @@ namespace Base.Utility
             Height = 360;
             StartPosition = FormStartPosition.CenterScreen;
             foreach (var value in values)
-                _panel.Controls.Add(new RadioButton { Text = value.ToString(), Tag = value, AutoSize = true });
+                _panel.Controls.Add(new RadioButton { Text = value.ToString(), Tag = value, AutoSize = true, Checked = _panel.Controls.Count == 0 });
 
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, Height = 36 };
             var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
