@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Microsoft.VisualStudio;
 using TORNERIA.Base;
@@ -35,23 +34,14 @@ namespace TORNERIA.Tests
 
         static byte[] RoundTrip(DriverMX driver, string device, int byteIndex, byte[] bytes, out LsErrorCode writeErr, out LsErrorCode readErr)
         {
-            var buffer = Marshal.AllocHGlobal(bytes.Length);
-            try
-            {
-                int hr = 0;
-                writeErr = readErr = LsErrorCode.internalError;
-                Marshal.Copy(bytes, 0, buffer, bytes.Length);
-                driver.LsWriteDevice(ref hr, device, byteIndex, bytes.Length, buffer, ref writeErr);
-                Marshal.Copy(new byte[bytes.Length], 0, buffer, bytes.Length);
-                driver.LsReadDevice(ref hr, ref readErr, device, byteIndex, bytes.Length, buffer);
-                var read = new byte[bytes.Length];
-                Marshal.Copy(buffer, read, 0, bytes.Length);
-                return read;
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(buffer);
-            }
+            int hr = 0;
+            LsErrorCode written = LsErrorCode.internalError, read = LsErrorCode.internalError;
+            var result = HostBuffer.RoundTrip(bytes,
+                buffer => driver.LsWriteDevice(ref hr, device, byteIndex, bytes.Length, buffer, ref written),
+                buffer => driver.LsReadDevice(ref hr, ref read, device, byteIndex, bytes.Length, buffer));
+            writeErr = written;
+            readErr = read;
+            return result;
         }
 
         [Fact]

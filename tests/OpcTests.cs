@@ -43,24 +43,14 @@ namespace TORNERIA.Tests
         /// </summary>
         byte[] WriteRead(string start, int offset, byte[] bytes, string dataType, out string error, out LsErrorCode err)
         {
-            var buffer = Marshal.AllocHGlobal(bytes.Length);
-            try
-            {
-                err = LsErrorCode.internalError;
-                Marshal.Copy(bytes, 0, buffer, bytes.Length);
-                _driver.LsWriteDevice(out error, start, offset, bytes.Length, LsDataType.twosComplement0, dataType, buffer, ref err);
-                if (err != LsErrorCode.enumOk)
-                    return null;
-                Marshal.Copy(new byte[bytes.Length], 0, buffer, bytes.Length);
-                _driver.LsReadDevice(out error, start, offset, bytes.Length, LsDataType.twosComplement1, dataType, buffer, ref err);
-                var read = new byte[bytes.Length];
-                Marshal.Copy(buffer, read, 0, bytes.Length);
-                return read;
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(buffer);
-            }
+            string message = null;
+            var code = LsErrorCode.internalError;
+            var result = HostBuffer.RoundTrip(bytes,
+                buffer => _driver.LsWriteDevice(out message, start, offset, bytes.Length, LsDataType.twosComplement0, dataType, buffer, ref code),
+                buffer => { if (code == LsErrorCode.enumOk) _driver.LsReadDevice(out message, start, offset, bytes.Length, LsDataType.twosComplement1, dataType, buffer, ref code); });
+            error = message;
+            err = code;
+            return result;
         }
 
         [Fact]
@@ -218,31 +208,18 @@ namespace TORNERIA.Tests
             var slots = new byte[16];
             System.Text.Encoding.ASCII.GetBytes("abc").CopyTo(slots, 0);
             System.Text.Encoding.ASCII.GetBytes("hello").CopyTo(slots, 8);
-            var buffer = Marshal.AllocHGlobal(slots.Length);
-            try
-            {
-                string error;
-                var err = LsErrorCode.internalError;
-                Marshal.Copy(slots, 0, buffer, slots.Length);
-                _driver.LsWriteStringDevice(out error, "Line1.Device1.Names[1]", 0, 8, 2, "STRING[4]", buffer, ref err);
-                Assert.Equal(LsErrorCode.enumOk, err);
-                Assert.Equal("hello", _driver.LsReadDeviceHelper("Line1.Device1.Names[2]"));
+            string error = null;
+            LsErrorCode written = LsErrorCode.internalError, read = LsErrorCode.internalError;
+            Assert.Equal(slots, HostBuffer.RoundTrip(slots,
+                buffer => _driver.LsWriteStringDevice(out error, "Line1.Device1.Names[1]", 0, 8, 2, "STRING[4]", buffer, ref written),
+                buffer => _driver.LsReadStringDevice(out error, "Line1.Device1.Names[1]", 0, 8, 2, "STRING[4]", buffer, ref read)));
+            Assert.Equal(LsErrorCode.enumOk, written);
+            Assert.Equal(LsErrorCode.enumOk, read);
+            Assert.Equal("hello", _driver.LsReadDeviceHelper("Line1.Device1.Names[2]"));
 
-                Marshal.Copy(new byte[16], 0, buffer, 16);
-                _driver.LsReadStringDevice(out error, "Line1.Device1.Names[1]", 0, 8, 2, "STRING[4]", buffer, ref err);
-                Assert.Equal(LsErrorCode.enumOk, err);
-                var read = new byte[16];
-                Marshal.Copy(buffer, read, 0, 16);
-                Assert.Equal(slots, read);
-
-                _driver.LsReadStringDevice(out error, "Line1.Device1.Speed", 0, 8, 1, "STRING[4]", buffer, ref err);
-                Assert.Equal(LsErrorCode.internalError, err);
-                Assert.Contains("Expected string", error);
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(buffer);
-            }
+            HostBuffer.RoundTrip(new byte[8], buffer => { }, buffer => _driver.LsReadStringDevice(out error, "Line1.Device1.Speed", 0, 8, 1, "STRING[4]", buffer, ref read));
+            Assert.Equal(LsErrorCode.internalError, read);
+            Assert.Contains("Expected string", error);
         }
 
         [Fact]

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Runtime.InteropServices;
 using S7PROSIMLib;
 using TORNERIA.Base;
 using TORNERIA.S7;
@@ -124,41 +123,24 @@ namespace TORNERIA.Tests
         public void LsDeviceCallsWriteInputsAndFlagsAndReadOutputsAndFlags()
         {
             var driver = Connected();
-            var buffer = Marshal.AllocHGlobal(4);
-            try
-            {
-                int hr = -1;
-                var err = LsErrorCode.internalError;
-                Marshal.Copy(new byte[] { 9, 8, 7, 6 }, 0, buffer, 4);
-                driver.LsWriteDevice(ref hr, "I", 20, 4, buffer, ref err);
-                Assert.Equal(LsErrorCode.NoError, err);
-                driver.LsWriteDevice(ref hr, "M", 30, 3, buffer, ref err);
-                Assert.Equal(LsErrorCode.NoError, err);
+            int hr = -1;
+            LsErrorCode written = LsErrorCode.internalError, read = LsErrorCode.internalError;
+            var bytes = new byte[] { 9, 8, 7, 6 };
+            HostBuffer.RoundTrip(bytes, buffer => driver.LsWriteDevice(ref hr, "I", 20, 4, buffer, ref written), buffer => { });
+            Assert.Equal(LsErrorCode.NoError, written);
+            Assert.True(User.Until(() => HostBuffer.RoundTrip(bytes, buffer => { }, buffer => driver.LsReadDevice(ref hr, "Q", 20, 4, buffer, ref read)).SequenceEqual(bytes)));
+            Assert.Equal(LsErrorCode.NoError, read);
 
-                var read = new byte[4];
-                Assert.True(User.Until(() =>
-                {
-                    Marshal.Copy(new byte[4], 0, buffer, 4);
-                    driver.LsReadDevice(ref hr, "Q", 20, 4, buffer, ref err);
-                    Marshal.Copy(buffer, read, 0, 4);
-                    return read.SequenceEqual(new byte[] { 9, 8, 7, 6 });
-                }));
-                Assert.Equal(LsErrorCode.NoError, err);
+            Assert.Equal(new byte[] { 9, 8, 7 }, HostBuffer.RoundTrip(new byte[] { 9, 8, 7 },
+                buffer => driver.LsWriteDevice(ref hr, "M", 30, 3, buffer, ref written),
+                buffer => driver.LsReadDevice(ref hr, "M", 30, 3, buffer, ref read)));
+            Assert.Equal(LsErrorCode.NoError, written);
 
-                Marshal.Copy(new byte[4], 0, buffer, 4);
-                driver.LsReadDevice(ref hr, "M", 30, 3, buffer, ref err);
-                Marshal.Copy(buffer, read, 0, 4);
-                Assert.Equal(new byte[] { 9, 8, 7, 0 }, read);
-
-                driver.LsReadDevice(ref hr, "I", 0, 1, buffer, ref err);
-                Assert.Equal(LsErrorCode.InvalidMemoryAddress, err);
-                driver.LsWriteDevice(ref hr, "Q", 0, 1, buffer, ref err);
-                Assert.Equal(LsErrorCode.InvalidMemoryAddress, err);
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(buffer);
-            }
+            HostBuffer.RoundTrip(new byte[1],
+                buffer => driver.LsWriteDevice(ref hr, "Q", 0, 1, buffer, ref written),
+                buffer => driver.LsReadDevice(ref hr, "I", 0, 1, buffer, ref read));
+            Assert.Equal(LsErrorCode.InvalidMemoryAddress, written);
+            Assert.Equal(LsErrorCode.InvalidMemoryAddress, read);
         }
 
         [Theory]
@@ -168,28 +150,16 @@ namespace TORNERIA.Tests
         {
             var driver = Connected();
             var bytes = new byte[] { 0x41, 0x42, 0x43, 0x44, 0x45 }.Take(length).ToArray();
-            var buffer = Marshal.AllocHGlobal(length);
-            try
-            {
-                int hr = -1;
-                var err = LsErrorCode.internalError;
-                Marshal.Copy(bytes, 0, buffer, length);
-                driver.LsWriteDataBlock(ref hr, 3, 1, length, buffer, ref err);
-                Assert.Equal(LsErrorCode.NoError, err);
-                Marshal.Copy(new byte[length], 0, buffer, length);
-                driver.LsReadDataBlock(ref hr, 3, 1, length, buffer, ref err);
-                Assert.Equal(LsErrorCode.NoError, err);
-                var read = new byte[length];
-                Marshal.Copy(buffer, read, 0, length);
-                Assert.Equal(bytes, read);
+            int hr = -1;
+            LsErrorCode written = LsErrorCode.internalError, read = LsErrorCode.internalError;
+            Assert.Equal(bytes, HostBuffer.RoundTrip(bytes,
+                buffer => driver.LsWriteDataBlock(ref hr, 3, 1, length, buffer, ref written),
+                buffer => driver.LsReadDataBlock(ref hr, 3, 1, length, buffer, ref read)));
+            Assert.Equal(LsErrorCode.NoError, written);
+            Assert.Equal(LsErrorCode.NoError, read);
 
-                driver.LsReadDataBlock(ref hr, 4, 0, 1, buffer, ref err);
-                Assert.Equal(LsErrorCode.S7PlsimCallFailed, err);
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(buffer);
-            }
+            HostBuffer.RoundTrip(new byte[1], buffer => { }, buffer => driver.LsReadDataBlock(ref hr, 4, 0, 1, buffer, ref read));
+            Assert.Equal(LsErrorCode.S7PlsimCallFailed, read);
         }
 
         [Fact]

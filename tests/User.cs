@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Base.Utility;
@@ -177,6 +178,32 @@ namespace TORNERIA.Tests
             {
                 lock (_received)
                     return _received.Count;
+            }
+        }
+    }
+
+    static class HostBuffer
+    {
+        /// <summary>
+        /// Hands write a host buffer holding the bytes, then read the same buffer cleared, and
+        /// gives back what read left in it.
+        /// </summary>
+        public static byte[] RoundTrip(byte[] bytes, Action<IntPtr> write, Action<IntPtr> read)
+        {
+            var buffer = Marshal.AllocHGlobal(bytes.Length);
+            try
+            {
+                Marshal.Copy(bytes, 0, buffer, bytes.Length);
+                write(buffer);
+                Marshal.Copy(new byte[bytes.Length], 0, buffer, bytes.Length);
+                read(buffer);
+                var result = new byte[bytes.Length];
+                Marshal.Copy(buffer, result, 0, bytes.Length);
+                return result;
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(buffer);
             }
         }
     }
