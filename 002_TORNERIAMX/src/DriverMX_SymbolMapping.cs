@@ -13,9 +13,9 @@ namespace TORNERIA.MX {
         bool _may_exit;
 
         /// <summary>
-        /// Polls every mapped symbol about every 100 ms until QStopMonitor, and only the values reported as
-        /// changed are passed to the callback. The sleep happens while the lock is held, so other
-        /// users of mutex wait through it.
+        /// Polls every mapped symbol about every 100 ms until QStopMonitor, and only the values
+        /// reported as changed are passed to the callback. The sleep happens while the lock is
+        /// held, so other users of mutex wait through it.
         /// </summary>
         void ThreadProcMonitor()
         {
