@@ -19,9 +19,13 @@ namespace ACTLLTLib
         public const int ErrorSize = 0x01802021;
         public const int ErrorParameter = 0x01802031;
 
-        const string BitDevices = "X Y M L F V B SM SB TS TC CS CC FX FY";
-        const string WordDevices = "D W R SD SW ZR TN CN FD C";
-        const string HexadecimalDevices = "X Y B W SB SW";
+        static readonly string[] BitDevices = "X Y M L F V B SM SB TS TC CS CC FX FY".Split(' ');
+        static readonly string[] HexadecimalDevices = "X Y B W SB SW".Split(' ');
+
+        /// <summary>
+        /// Longest names first, so that "SB1" is SB and not S.
+        /// </summary>
+        static readonly string[] Devices = BitDevices.Concat("D W R SD SW ZR TN CN FD C".Split(' ')).OrderByDescending(n => n.Length).ToArray();
 
         static readonly Dictionary<int, string> CpuNames = ("Q00JCPU=30 Q00CPU=31 Q01CPU=32 Q02CPU=22 Q06CPU=23 Q12CPU=24 Q25CPU=25 Q12PHCPU=41 Q25PHCPU=42 Q02CPU_A=141 Q06CPU_A=142 " +
             "Q2ACPU=11 Q2AS1CPU=12 Q3ACPU=13 Q4ACPU=14 A0J2HCPU=102 A1FXCPU=103 A1SCPU=104 A1SHCPU=105 A1NCPU=106 A2CCPU=107 A2NCPU=108 A2SHCPU=109 A3NCPU=10A " +
@@ -84,18 +88,17 @@ namespace ACTLLTLib
                 bits = (s[1] - '0') * 4;
                 s = s.Substring(2);
             }
-            var text = s;
-            foreach (var name in (BitDevices + " " + WordDevices).Split(' ').OrderByDescending(n => n.Length))
+            foreach (var name in Devices)
             {
-                if (!text.StartsWith(name) || text.Length == name.Length)
+                if (!s.StartsWith(name, StringComparison.Ordinal) || s.Length == name.Length)
                     continue;
-                var isBit = BitDevices.Split(' ').Contains(name);
+                var isBit = BitDevices.Contains(name);
                 if (bits > 0 && !isBit)
                     return ErrorDevice;
-                radix = !HexadecimalDevices.Split(' ').Contains(name) ? 10 : (name == "X" || name == "Y") && (ActCpuType & 0xF00) == 0x200 ? 8 : 16;
+                radix = !HexadecimalDevices.Contains(name) ? 10 : (name == "X" || name == "Y") && (ActCpuType & 0xF00) == 0x200 ? 8 : 16;
                 try
                 {
-                    number = Convert.ToInt32(text.Substring(name.Length), radix);
+                    number = Convert.ToInt32(s.Substring(name.Length), radix);
                 }
                 catch (Exception)
                 {
