@@ -111,6 +111,10 @@ namespace TORNERIA.Tests
             driver.GetDevice("TS9", out value);
             Assert.Equal(0, value);
 
+            RoundTrip(driver, "Q", 0, new byte[] { 0xee, 0xee }, out writeErr, out readErr);
+            Assert.Equal(LsErrorCode.VendorSpecificFailure, writeErr);
+            Assert.Equal(LsErrorCode.VendorSpecificFailure, readErr);
+
             RoundTrip(driver, "D", 0, new byte[3], out writeErr, out readErr);
             Assert.Equal(LsErrorCode.WrongOffsetLength, writeErr);
             Assert.Equal(LsErrorCode.WrongOffsetLength, readErr);

@@ -459,7 +459,7 @@ namespace TORNERIA.MX {
                     var address = GetAddresses(addressT, deviceIndex+i, 1);
 
                     hr = GetDevice(address, out nData[i]);
-                    if (Microsoft.VisualStudio.ErrorHandler.Failed(hr))
+                    if (hr != 0)
                     {
                         nErrCode = LsErrorCode.VendorSpecificFailure;
                         return;
