@@ -76,6 +76,7 @@ namespace TORNERIA.Tests
             Assert.NotEqual(VSConstants.S_OK, _driver.QGetCpuType(out cpu, out code));
 
             Connected(MxCpuType.Q06CPU);
+            Assert.True(_driver.Connected);
             Assert.Equal(VSConstants.S_OK, _driver.QGetCpuType(out cpu, out code));
             Assert.Equal("Q06CPU", cpu);
             Assert.Equal((int)MxCpuType.Q06CPU, code);
@@ -83,6 +84,7 @@ namespace TORNERIA.Tests
             int hr = -1;
             Assert.Equal(LsErrorCode.NoError, _driver.LsDisconnect(ref hr));
             Assert.Equal(VSConstants.S_OK, hr);
+            Assert.False(_driver.Connected);
             Assert.NotEqual(VSConstants.S_OK, _driver.QGetCpuType(out cpu, out code));
         }
 

@@ -96,10 +96,18 @@ namespace TORNERIA.Tests
             Assert.Contains("Invalid class string", error);
 
             Connected();
+            Assert.True(_driver.Connected);
             Assert.Equal("LsOpcGroup", _driver.LsOpcGroup.Name);
             string[] groups;
             _driver.QGetAllGroups(out error, out groups);
             Assert.Equal(new[] { "LsOpcGroup" }, groups);
+
+            _driver.LsWriteDeviceHelper("Line1.Device2.Level", 1);
+            Assert.Equal(LsErrorCode.enumOk, _driver.LsDisconnect(out error));
+            Assert.False(_driver.Connected);
+            Connected();
+            _driver.LsWriteDeviceHelper("Line1.Device2.Level", 2);
+            Assert.Equal((short)2, _driver.LsReadDeviceHelper("Line1.Device2.Level"));
         }
 
         [Fact]

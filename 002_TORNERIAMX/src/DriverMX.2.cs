@@ -54,12 +54,14 @@ namespace TORNERIA.MX
             // The CPU type has to be set on the control before Open, which connects using it.
             ActCpuType = (int)cpuType;
             var hr = Open();
+            _connected = hr == VSConstants.S_OK;
             ShowMessageOnDemand(hr, "MX S/W PLC Connected!!");
             return hr;
         }
 
         public int QDisconnect()
         {
+            _connected = false;
             return Close();
         }
 

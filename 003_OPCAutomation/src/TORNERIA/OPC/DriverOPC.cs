@@ -510,6 +510,7 @@ namespace TORNERIA.OPC
             {
                 //Connects to kepware OPC DA server (OPCServer is the server object the client will connect to).  message.
                 KepServer.Connect(serverType, ip);
+                _connected = true;
 
                 //Sets the groups to be the default for the server.
                 KepServer.OPCGroups.DefaultGroupIsActive = true;
@@ -534,6 +535,9 @@ namespace TORNERIA.OPC
                 {
                     this.KepServer.Disconnect();
                 }
+                // The cached item handles belong to the old connection's groups.
+                Item2HandleDictionary.Clear();
+                _connected = false;
                 return VSConstants.S_OK;
             }
             catch (System.Exception exc)
