@@ -291,12 +291,13 @@ namespace TORNERIA.Tests
             Assert.Equal(VSConstants.E_FAIL, driver.QGetAddressFromHandle(handle, out address));
             driver.SetDevice("D10", 8);
             Assert.False(changes.Arrived(handle, 8, 300));
+            changes.Restart(driver.QStopMonitor, driver.QStartMonitor, () => driver.SetDevice("D11", 0), other, 0);
 
             Assert.Equal(VSConstants.S_OK, driver.QStopMonitor());
             System.Threading.Thread.Sleep(300);
             changes.Clear();
-            driver.SetDevice("D11", 0);
-            Assert.False(changes.Arrived(other, 0, 300));
+            driver.SetDevice("D11", 4);
+            Assert.False(changes.Arrived(other, 1, 300));
         }
     }
 }

@@ -308,6 +308,7 @@ namespace TORNERIA.Tests
             Assert.True(changes.Arrived(handle, (sbyte)1));
             driver.LsWriteDeviceHelper("Line1.Device1.Speed", 2);
             Assert.True(changes.Arrived(handle, (sbyte)2));
+            changes.Restart(driver.QStopMonitor, driver.QStartMonitor, () => driver.LsWriteDeviceHelper("Line1.Device1.Speed", 5), handle, (sbyte)5);
 
             Assert.Equal(VSConstants.S_OK, driver.QClearMonitorSymbols());
             Assert.Equal(VSConstants.E_FAIL, driver.QGetAddressFromHandle(handle, out address));

@@ -206,6 +206,7 @@ namespace TORNERIA.Tests
             driver.QWriteFlagValue(41, 0, ref flag);
             Assert.True(changes.Arrived(q, true));
             Assert.True(changes.Arrived(m, (byte)3));
+            changes.Restart(driver.QStopMonitor, driver.QStartMonitor, () => { flag = (byte)5; driver.QWriteFlagValue(41, 0, ref flag); }, m, (byte)5);
 
             Assert.Equal(0, driver.QRemoveMonitorSymbol(q));
             Assert.NotEqual(0, driver.QGetAddressFromHandle(q, out address));

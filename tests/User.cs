@@ -147,14 +147,38 @@ namespace TORNERIA.Tests
     class Changes
     {
         readonly List<KeyValuePair<int, object>> _received = new List<KeyValuePair<int, object>>();
+        Thread _reporter;
 
         public void Callback(int count, ref object handles, ref object values)
         {
             var h = (int[])handles;
             var v = (object[])values;
             lock (_received)
+            {
+                _reporter = Thread.CurrentThread;
                 for (var i = 0; i < count; ++i)
                     _received.Add(new KeyValuePair<int, object>(h[i], v[i]));
+            }
+        }
+
+        /// <summary>
+        /// Stops the monitor and starts it again at once, then makes a change: the thread that
+        /// reported so far ends, and the new one reports the change.
+        /// </summary>
+        public void Restart(Func<int> stop, Func<int> start, Action change, int handle, object value)
+        {
+            Thread old;
+            lock (_received)
+                old = _reporter;
+            stop();
+            User.Forget();
+            start();
+            Assert.True(User.Saw("Entering monitor cycle"));
+            change();
+            Assert.True(Arrived(handle, value));
+            Assert.True(old.Join(1000));
+            lock (_received)
+                Assert.NotSame(old, _reporter);
         }
 
         public bool Arrived(int handle, object value, int milliseconds = 5000)

@@ -24,7 +24,9 @@ namespace TORNERIA.MX {
         public int QAddMonitorSymbol(string address, out int handle)
         {
             handle = 0;
-            var symbol = SymbolMap.Add(address);
+            Symbol symbol;
+            lock (mutex)
+                symbol = SymbolMap.Add(address);
             if (symbol == null)
                 return VSConstants.E_FAIL;
             handle = symbol.Handle;
@@ -39,15 +41,15 @@ namespace TORNERIA.MX {
         public int QStartMonitor()
         {
             // Each call starts another monitor thread. QStopMonitor ends them all.
-            _may_exit = false;
-            var threadMonitor = new System.Threading.Thread(() => ThreadProcMonitor());
+            var stopCount = _stop_count;
+            var threadMonitor = new System.Threading.Thread(() => ThreadProcMonitor(stopCount));
             threadMonitor.Start();
             return VSConstants.S_OK;
         }
 
         public int QStopMonitor()
         {
-            _may_exit = true;
+            System.Threading.Interlocked.Increment(ref _stop_count);
             return VSConstants.S_OK;
         }
         public int QSetEventHandler_DataChange(TORNERIA.Base.DelegateDataChange callback)

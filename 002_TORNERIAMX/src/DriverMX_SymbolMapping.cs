@@ -10,20 +10,21 @@ namespace TORNERIA.MX {
     public partial class DriverMX
     {
         object mutex;
-        bool _may_exit;
+        // QStopMonitor counts up, and each monitor runs while the count is the one it started with.
+        int _stop_count;
 
         /// <summary>
         /// Polls every mapped symbol about every 100 ms until QStopMonitor, and only the values
         /// reported as changed are passed to the callback. The sleep happens while the lock is
         /// held, so other users of mutex wait through it.
         /// </summary>
-        void ThreadProcMonitor()
+        void ThreadProcMonitor(int stopCount)
         {
             try
             {
                 MessageBox.Show("Entering monitor cycle");
 
-                while (!_may_exit)
+                while (_stop_count == stopCount)
                 {
                     lock (mutex)
                     { 

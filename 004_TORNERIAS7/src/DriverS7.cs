@@ -42,7 +42,8 @@ namespace TORNERIA.S7
     {
         private SymbolMap SymbolMap;
         private object mutex;
-        private Boolean _may_exit;
+        // QStopMonitor counts up, and each monitor runs while the count is the one it started with.
+        private int _stop_count;
         MessageBoxVerbosity _verbosity;
         bool _connected;
 
@@ -63,13 +64,13 @@ namespace TORNERIA.S7
         /// Polls every symbol about every 100 ms until QStopMonitor and pushes only changed values
         /// to DataChangeEventHandler in one batch per pass.
         /// </summary>
-        void ThreadProcMonitor()
+        void ThreadProcMonitor( int stopCount )
         {
             try
             {
                 System.Windows.Forms.MessageBox.Show("Entering monitor cycle");
 
-                while( !_may_exit )
+                while( _stop_count == stopCount )
                 {
                     bool lockTaken = false;
 
@@ -209,7 +210,11 @@ namespace TORNERIA.S7
         {
             handle = 0;
 
-            var symbol = SymbolMap.Add(address);
+            Symbol symbol;
+            lock( mutex )
+            {
+                symbol = SymbolMap.Add(address);
+            }
             if( symbol == null )
             {
                 return LSP_E_FAIL;
@@ -233,8 +238,8 @@ namespace TORNERIA.S7
         /// </summary>
         public int QStartMonitor()
         {
-            _may_exit = false;
-            var threadMonitor = new System.Threading.Thread(() => { ThreadProcMonitor(); });
+            var stopCount = _stop_count;
+            var threadMonitor = new System.Threading.Thread(() => { ThreadProcMonitor(stopCount); });
             threadMonitor.Start();
 
             return LSP_S_OK;
@@ -245,7 +250,7 @@ namespace TORNERIA.S7
         /// </summary>
         public int QStopMonitor()
         {
-            _may_exit = true;
+            System.Threading.Interlocked.Increment(ref _stop_count);
             return LSP_S_OK;
         }
 

@@ -7,8 +7,8 @@ using S7PROSIMLib;
 namespace TORNERIA.S7
 {
     /// <summary>
-    /// Keyed by symbol handle; the monitor thread iterates this map under a lock, but the add
-    /// methods do not take that lock.
+    /// Keyed by symbol handle; the monitor thread iterates this map under a lock, which the
+    /// driver also takes to add, remove or clear symbols.
     /// </summary>
     internal class SymbolMap : Dictionary<int, Symbol>
     {

@@ -36,7 +36,8 @@ namespace TORNERIA.OPC
         GroupDictionary = new Dictionary<string, OPCGroup>();
 
         object mutex = new object();
-        bool _may_exit;
+        // QStopMonitor counts up, and each monitor runs while the count is the one it started with.
+        int _stop_count;
 
         DIOPCGroupEvent_AsyncCancelCompleteEventHandler
             GroupEventRaw_AsyncCancelComplete ;
@@ -61,12 +62,12 @@ namespace TORNERIA.OPC
         /// with parallel handle and value arrays. The loop ends after QStopMonitor, or by an
         /// exception, which is rethrown on this worker thread.
         /// </summary>
-        private void ThreadProcMonitor()  // thread procedure
+        private void ThreadProcMonitor(int stopCount)  // thread procedure
         {
             MessageBox.Show("Entering monitor cycle");
             try
             {
-                while (!_may_exit)
+                while (_stop_count == stopCount)
                 {
                     // Holding mutex for the whole pass keeps the read and the callback in one
                     // atomic step for other code that takes the same lock.
@@ -155,7 +156,9 @@ namespace TORNERIA.OPC
         public int QAddMonitorSymbol(string address, out int handle)
         {
             handle = 0;
-            Symbol sym = SymbolMap.Add(address);
+            Symbol sym;
+            lock (mutex)
+                sym = SymbolMap.Add(address);
             if (null == sym)
                 return VSConstants.E_FAIL;
 
@@ -174,15 +177,15 @@ namespace TORNERIA.OPC
         {
             // Every call starts a new monitor thread. Calling this twice runs two polling loops at
             // the same time. QStopMonitor ends them all.
-            _may_exit = false;
-            Thread worker = new Thread( ()=>ThreadProcMonitor());
+            var stopCount = _stop_count;
+            Thread worker = new Thread( ()=>ThreadProcMonitor(stopCount));
             worker.Start();
             return VSConstants.S_OK;
         }
 
         public int QStopMonitor()
         {
-            _may_exit = true;
+            Interlocked.Increment(ref _stop_count);
             return VSConstants.S_OK;
         }
 
@@ -1008,12 +1011,13 @@ namespace TORNERIA.OPC
         }
 
         /// <summary>
-        /// The group reference is dropped before disconnecting. Ls calls made afterwards have no
-        /// group until the next connect.
+        /// The group reference is dropped before disconnecting, between two monitor passes. Ls
+        /// calls made afterwards have no group until the next connect.
         /// </summary>
         public LsErrorCode LsDisconnect(out string error)
         {
-            this.LsOpcGroup = null;
+            lock (mutex)
+                this.LsOpcGroup = null;
             int hr = QDisconnect(out error);
             return ErrorHandler.Succeeded(hr) ? LsErrorCode.enumOk : LsErrorCode.internalError;
         }

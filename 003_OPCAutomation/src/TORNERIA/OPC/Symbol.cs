@@ -62,7 +62,9 @@ namespace TORNERIA.OPC
         {
             OPCAutomation.OPCItem item;
             string error;
-            if (Microsoft.VisualStudio.ErrorHandler.Failed(driver.QGetOPCItem2(out error, driver.LsOpcGroup, this.Address, out item)))
+            // After LsDisconnect the driver has no group to read from.
+            var group = driver.LsOpcGroup;
+            if (group == null || Microsoft.VisualStudio.ErrorHandler.Failed(driver.QGetOPCItem2(out error, group, this.Address, out item)))
                 return null;
 
             object value, quality, timestamp;
