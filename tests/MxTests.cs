@@ -277,10 +277,7 @@ namespace TORNERIA.Tests
             Assert.Equal(VSConstants.S_OK, driver.QGetAddressFromHandle(handle, out address));
             Assert.Equal("D10", address);
 
-            driver.QSetEventHandler_DataChange(changes.Callback);
-            User.Forget();
-            Assert.Equal(VSConstants.S_OK, driver.QStartMonitor());
-            Assert.True(User.Saw("Entering monitor cycle"));
+            changes.Start(driver);
             Assert.True(changes.Arrived(handle, 0));
             driver.SetDevice("D10", 7);
             Assert.True(changes.Arrived(handle, 7));
@@ -291,7 +288,7 @@ namespace TORNERIA.Tests
             Assert.Equal(VSConstants.E_FAIL, driver.QGetAddressFromHandle(handle, out address));
             driver.SetDevice("D10", 8);
             Assert.False(changes.Arrived(handle, 8, 300));
-            changes.Restart(driver.QStopMonitor, driver.QStartMonitor, () => driver.SetDevice("D11", 0), other, 0);
+            changes.Restart(driver, () => driver.SetDevice("D11", 0), other, 0);
 
             Assert.Equal(VSConstants.S_OK, driver.QStopMonitor());
             System.Threading.Thread.Sleep(300);

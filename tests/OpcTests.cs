@@ -301,14 +301,11 @@ namespace TORNERIA.Tests
             Assert.Equal(VSConstants.S_OK, driver.QGetAddressFromHandle(handle, out address));
             Assert.Equal("Line1.Device1.Speed", address);
 
-            driver.QSetEventHandler_DataChange(changes.Callback);
-            User.Forget();
-            Assert.Equal(VSConstants.S_OK, driver.QStartMonitor());
-            Assert.True(User.Saw("Entering monitor cycle"));
+            changes.Start(driver);
             Assert.True(changes.Arrived(handle, (sbyte)1));
             driver.LsWriteDeviceHelper("Line1.Device1.Speed", 2);
             Assert.True(changes.Arrived(handle, (sbyte)2));
-            changes.Restart(driver.QStopMonitor, driver.QStartMonitor, () => driver.LsWriteDeviceHelper("Line1.Device1.Speed", 5), handle, (sbyte)5);
+            changes.Restart(driver, () => driver.LsWriteDeviceHelper("Line1.Device1.Speed", 5), handle, (sbyte)5);
 
             Assert.Equal(VSConstants.S_OK, driver.QClearMonitorSymbols());
             Assert.Equal(VSConstants.E_FAIL, driver.QGetAddressFromHandle(handle, out address));

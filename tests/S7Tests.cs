@@ -196,17 +196,14 @@ namespace TORNERIA.Tests
             Assert.Equal(0, driver.QGetAddressFromHandle(q, out address));
             Assert.Equal("Q40.1", address);
 
-            driver.QSetEventHandler_DataChange(changes.Callback);
-            User.Forget();
-            Assert.Equal(0, driver.QStartMonitor());
-            Assert.True(User.Saw("Entering monitor cycle"));
+            changes.Start(driver);
             Assert.True(changes.Arrived(m, (byte)0));
             object on = true, flag = (byte)3;
             driver.QWriteInputPoint(40, 1, ref on);
             driver.QWriteFlagValue(41, 0, ref flag);
             Assert.True(changes.Arrived(q, true));
             Assert.True(changes.Arrived(m, (byte)3));
-            changes.Restart(driver.QStopMonitor, driver.QStartMonitor, () => { flag = (byte)5; driver.QWriteFlagValue(41, 0, ref flag); }, m, (byte)5);
+            changes.Restart(driver, () => { flag = (byte)5; driver.QWriteFlagValue(41, 0, ref flag); }, m, (byte)5);
 
             Assert.Equal(0, driver.QRemoveMonitorSymbol(q));
             Assert.NotEqual(0, driver.QGetAddressFromHandle(q, out address));

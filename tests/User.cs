@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Base.Utility;
+using TORNERIA.Base;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -162,18 +163,27 @@ namespace TORNERIA.Tests
         }
 
         /// <summary>
+        /// Hands this callback to the driver and starts its monitor, whose first box is closed.
+        /// </summary>
+        public void Start(IBaseDriver driver)
+        {
+            driver.QSetEventHandler_DataChange(Callback);
+            User.Forget();
+            Assert.Equal(0, driver.QStartMonitor());
+            Assert.True(User.Saw("Entering monitor cycle"));
+        }
+
+        /// <summary>
         /// Stops the monitor and starts it again at once, then makes a change: the thread that
         /// reported so far ends, and the new one reports the change.
         /// </summary>
-        public void Restart(Func<int> stop, Func<int> start, Action change, int handle, object value)
+        public void Restart(IBaseDriver driver, Action change, int handle, object value)
         {
             Thread old;
             lock (_received)
                 old = _reporter;
-            stop();
-            User.Forget();
-            start();
-            Assert.True(User.Saw("Entering monitor cycle"));
+            driver.QStopMonitor();
+            Start(driver);
             change();
             Assert.True(Arrived(handle, value));
             Assert.True(old.Join(1000));
