@@ -184,6 +184,8 @@ namespace TORNERIA.Tests
                 old = _reporter;
             driver.QStopMonitor();
             Start(driver);
+            // Only what arrives from now on counts, so the value may have been reported before.
+            Clear();
             change();
             Assert.True(Arrived(handle, value));
             Assert.True(old.Join(1000));
