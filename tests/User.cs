@@ -163,14 +163,13 @@ namespace TORNERIA.Tests
         }
 
         /// <summary>
-        /// Hands this callback to the driver and starts its monitor, whose first box is closed.
+        /// Hands this callback to the driver and starts its monitor.
         /// </summary>
         public void Start(IBaseDriver driver)
         {
             driver.QSetEventHandler_DataChange(Callback);
             User.Forget();
             Assert.Equal(0, driver.QStartMonitor());
-            Assert.True(User.Saw("Entering monitor cycle"));
         }
 
         /// <summary>
@@ -188,9 +187,14 @@ namespace TORNERIA.Tests
             Clear();
             change();
             Assert.True(Arrived(handle, value));
+            // Unless asked for every box, the monitor waits for no box, nor keeps the process alive.
+            Assert.False(User.Saw("Entering monitor cycle", 0));
             Assert.True(old.Join(1000));
             lock (_received)
+            {
                 Assert.NotSame(old, _reporter);
+                Assert.True(_reporter.IsBackground);
+            }
         }
 
         public bool Arrived(int handle, object value, int milliseconds = 5000)

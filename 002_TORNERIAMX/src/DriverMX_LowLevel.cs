@@ -43,6 +43,7 @@ namespace TORNERIA.MX {
             // Each call starts another monitor thread. QStopMonitor ends them all.
             var stopCount = _stop_count;
             var threadMonitor = new System.Threading.Thread(() => ThreadProcMonitor(stopCount));
+            threadMonitor.IsBackground = true;
             threadMonitor.Start();
             return VSConstants.S_OK;
         }

@@ -22,7 +22,8 @@ namespace TORNERIA.MX {
         {
             try
             {
-                MessageBox.Show("Entering monitor cycle");
+                if (Verbosity == MessageBoxVerbosity.SHOW_ALL)
+                    MessageBox.Show("Entering monitor cycle");
 
                 while (_stop_count == stopCount)
                 {

@@ -68,7 +68,8 @@ namespace TORNERIA.S7
         {
             try
             {
-                System.Windows.Forms.MessageBox.Show("Entering monitor cycle");
+                if( Verbosity == MessageBoxVerbosity.Debug )
+                    System.Windows.Forms.MessageBox.Show("Entering monitor cycle");
 
                 while( _stop_count == stopCount )
                 {
@@ -233,13 +234,14 @@ namespace TORNERIA.S7
         }
 
         /// <summary>
-        /// Each call starts a new polling thread; the thread is foreground, so it keeps the process
-        /// alive until QStopMonitor.
+        /// Each call starts a new polling thread, which runs until QStopMonitor; it is a
+        /// background thread, so it does not keep the process alive.
         /// </summary>
         public int QStartMonitor()
         {
             var stopCount = _stop_count;
             var threadMonitor = new System.Threading.Thread(() => { ThreadProcMonitor(stopCount); });
+            threadMonitor.IsBackground = true;
             threadMonitor.Start();
 
             return LSP_S_OK;

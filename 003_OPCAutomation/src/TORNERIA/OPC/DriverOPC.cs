@@ -64,7 +64,8 @@ namespace TORNERIA.OPC
         /// </summary>
         private void ThreadProcMonitor(int stopCount)  // thread procedure
         {
-            MessageBox.Show("Entering monitor cycle");
+            if (Verbosity == MessageBoxVerbosity.showFull)
+                MessageBox.Show("Entering monitor cycle");
             try
             {
                 while (_stop_count == stopCount)
@@ -179,6 +180,7 @@ namespace TORNERIA.OPC
             // the same time. QStopMonitor ends them all.
             var stopCount = _stop_count;
             Thread worker = new Thread( ()=>ThreadProcMonitor(stopCount));
+            worker.IsBackground = true;
             worker.Start();
             return VSConstants.S_OK;
         }
