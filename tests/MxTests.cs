@@ -120,6 +120,11 @@ namespace TORNERIA.Tests
             RoundTrip(driver, "D", 0, new byte[3], out writeErr, out readErr);
             Assert.Equal(LsErrorCode.WrongOffsetLength, writeErr);
             Assert.Equal(LsErrorCode.WrongOffsetLength, readErr);
+
+            int hr = 0;
+            driver.LsDisconnect(ref hr);
+            RoundTrip(driver, "D", 0, new byte[2], out writeErr, out readErr);
+            Assert.Equal(LsErrorCode.VendorSpecificFailure, readErr);
         }
 
         [Fact]
@@ -134,7 +139,7 @@ namespace TORNERIA.Tests
             Assert.Equal(new byte[] { 1, 0, 0xfe, 0xff }, driver.ReadWordDevices("D200\nW1A", 2));
 
             driver.WriteWordDevices("D300\nD301", new byte[] { 0x12, 0x34, 0x56, 0x78 });
-            Assert.Equal(new byte[] { 0x34, 0x12, 0x78, 0x56 }, driver.ReadWordDevices("D300\nD301", 2));
+            Assert.Equal(new byte[] { 0x12, 0x34, 0x56, 0x78 }, driver.ReadWordDevices("D300\nD301", 2));
         }
 
         [Fact]

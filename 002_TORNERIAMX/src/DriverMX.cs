@@ -447,6 +447,11 @@ namespace TORNERIA.MX {
                 // nData[0] is passed by reference as the start of the whole array, so nData must
                 // hold at least deviceLength items.
                 hr = ReadDeviceRandom(addresses, deviceLength, out nData[0]);
+                if (hr != 0)
+                {
+                    nErrCode = LsErrorCode.VendorSpecificFailure;
+                    return;
+                }
             }
             else
             {
@@ -575,7 +580,9 @@ namespace TORNERIA.MX {
         public IEnumerable<byte> ReadWordDevice(string address)
         {
             int value;
-            GetDevice(address, out value);
+            // On a failed read nothing is given back.
+            if (GetDevice(address, out value) != 0)
+                return new byte[0];
             // Only the low 16 bits of the value read are kept, since a word device is 16 bits
             // wide.
             return ByteArrayUtil.ToBytes((ushort)value);
@@ -596,7 +603,8 @@ namespace TORNERIA.MX {
             var values = new int[count];
             // values[0] passes the whole array to the control, so count must match the number of
             // newline-separated entries in addresses.
-            ReadDeviceRandom(addresses, count, out values[0]);
+            if (ReadDeviceRandom(addresses, count, out values[0]) != 0)
+                yield break;
             foreach (var value in values)
             {
                 foreach (var b in ByteArrayUtil.ToBytes((ushort)value))
@@ -617,10 +625,10 @@ namespace TORNERIA.MX {
         {
             var count = bytes.Length / 2;
             var data = new int[count];
-            // The byte pairs are read big-endian here (first byte is high), which is the reverse
-            // of the little-endian FillWordBuffer. For example, bytes 0x12,0x34 become 0x1234.
+            // The byte pairs are read little-endian (first byte is low), as FillWordBuffer writes
+            // them. For example, bytes 0x34,0x12 become 0x1234.
             for (int i = 0; i < count; ++i)
-                data[i] = (bytes[i * 2] << 8) + bytes[i * 2 + 1];
+                data[i] = bytes[i * 2] + (bytes[i * 2 + 1] << 8);
             WriteDeviceRandom(addresses, count, ref data[0]);
         }
 
