@@ -141,6 +141,13 @@ namespace TORNERIA.Tests
                 buffer => driver.LsReadDevice(ref hr, "I", 0, 1, buffer, ref read));
             Assert.Equal(LsErrorCode.InvalidMemoryAddress, written);
             Assert.Equal(LsErrorCode.InvalidMemoryAddress, read);
+
+            // M-1 fails and M0 does: the call fails.
+            HostBuffer.RoundTrip(new byte[2],
+                buffer => driver.LsWriteDevice(ref hr, "M", -1, 2, buffer, ref written),
+                buffer => driver.LsReadDevice(ref hr, "M", -1, 2, buffer, ref read));
+            Assert.Equal(LsErrorCode.S7PlsimCallFailed, written);
+            Assert.Equal(LsErrorCode.S7PlsimCallFailed, read);
         }
 
         [Theory]

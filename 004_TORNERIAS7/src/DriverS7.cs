@@ -667,9 +667,11 @@ namespace TORNERIA.S7
                     data = (byte)0;
 
                     hr = this.QReadFlagValue(address_, 0, PointDataTypeConstants.S7EMU_PTDT_BYTE, ref data);
+                    // The first failed flag stops the read, and its hr is the result.
+                    if( hr != LSP_S_OK )
+                        break;
 
-                    // hBuffer is advanced only by whatever FillBytePtrBufferWithObject returns;
-                    // the result uses only the last iteration's hr.
+                    // hBuffer is advanced only by whatever FillBytePtrBufferWithObject returns.
                     hBuffer = global::Base.Utility.ByteArrayUtil.FillBytePtrBufferWithObject(hBuffer, data);
 
                     ++address_;
@@ -714,6 +716,9 @@ namespace TORNERIA.S7
                     object data_o = DriverBase.CreateObjectWithBuffer( LsBufferLengthConstants.BYTE1, hBuffer );
 
                     hr = this.QWriteFlagValue(address_, 0, ref data_o);
+                    // The first failed flag stops the write, and its hr is the result.
+                    if( hr != LSP_S_OK )
+                        break;
 
                     // Advance one byte per flag written, e.g. byteLength 3 from M10 writes M10,
                     // M11, M12.
@@ -818,13 +823,14 @@ namespace TORNERIA.S7
                 }
             }
 
-            // For odd lengths the last byte goes out as a single byte; its hr is not mapped to
-            // nErrCode, which stays NoError.
+            // For odd lengths the last byte goes out as a single byte.
             if ( (length % 2) != 0 )
             {
                 object data = *dst;
 
                 hr = QWriteDataBlockValue(blockIndex, byteIndex + length - 1, 0, ref data);
+                if (hr != LSP_S_OK)
+                    nErrCode = LsErrorCode.S7PlsimCallFailed;
             }
         }
 
@@ -855,10 +861,10 @@ namespace TORNERIA.S7
 
         public override void Connect()
         {
-            // Set before base.Connect, so Connected reads true even if the connect fails.
-            this._connected = true;
-
             base.Connect();
+
+            // Set after base.Connect, so a connect that throws leaves Connected false.
+            this._connected = true;
         }
 
         public override void ConnectExt( int InstanceNumber )
