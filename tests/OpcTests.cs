@@ -58,6 +58,7 @@ namespace TORNERIA.Tests
         {
             var tags = _driver.GenerateTags("Prog.Arr[1][2]", 3, LsDataType.twosComplement0, "SINT[3,4]").ToArray();
             Assert.Equal(new[] { "Prog.Arr[1][2]", "Prog.Arr[1][3]", "Prog.Arr[2][0]" }, tags);
+            Assert.Equal(new[] { "Prog.A[1][3]", "Prog.A[2][0]" }, _driver.GenerateTags("Prog.A[1][3]", 2, LsDataType.twosComplement0, "SINT[3,4]"));
         }
 
         [Fact]
@@ -240,6 +241,11 @@ namespace TORNERIA.Tests
             User.Forget();
             Assert.Throws<FormatException>(() => driver.LsWriteDeviceHelper("Line1.Device2.Level", "many"));
             Assert.True(User.Saw("format"));
+
+            User.Forget();
+            Assert.Throws<COMException>(() => driver.LsWriteDeviceHelper("Line1.Device2.Nothing", 1));
+            Assert.True(User.Saw("not in the server address space"));
+            Assert.Throws<COMException>(() => driver.LsReadDeviceHelper("Line1.Device2.Nothing"));
         }
 
         [Fact]
@@ -253,6 +259,9 @@ namespace TORNERIA.Tests
             driver.LsWriteDeviceHelper("Line1.Device1.Speed", 33);
             Assert.Equal(new object[] { (sbyte)33 }, raw);
             Assert.Equal(new object[] { (sbyte)33 }, custom);
+
+            driver.LsWriteDeviceHelper("Line1.Device1.Names[0]", null);
+            Assert.Null(raw.Last());
         }
 
         [Fact]

@@ -257,7 +257,7 @@ namespace TORNERIA.OPC
 
         /// <summary>
         /// Returns a browser positioned at the dotted branch path "from", starting at the root.
-        /// Returns null if any segment is missing or the server call throws.
+        /// Returns null if any segment is missing; an exception from the server goes to the caller.
         /// </summary>
         public OPCAutomation.OPCBrowser CreateBrowserAt(string from)
         {
@@ -277,7 +277,7 @@ namespace TORNERIA.OPC
             }
             catch (System.Exception)
             {
-                return null;
+                throw;
             }
         }
 
@@ -614,10 +614,11 @@ namespace TORNERIA.OPC
             if (Verbosity == MessageBoxVerbosity.showFull)
                 System.Windows.Forms.MessageBox.Show("Data Changed!!", "KEPServer");
 
-            // OfType flattens the COM arrays into zero-based arrays. The loop can then use
-            // 0..NumItems-1 whatever lower bound the server used.
+            // OfType and Cast flatten the COM arrays into zero-based arrays. The loop can then use
+            // 0..NumItems-1 whatever lower bound the server used. Cast keeps empty values, so
+            // each value stays beside its handle.
             int[] clientHandles = ClientHandles.OfType<Object>().Select(o => (int)o).ToArray();
-            object[] itemValues = ItemValues.OfType<Object>().ToArray();
+            object[] itemValues = ItemValues.Cast<Object>().ToArray();
 
             for(int i=0; i<NumItems; i++)
             {
@@ -1258,9 +1259,11 @@ namespace TORNERIA.OPC
         {
             OPCItem item;
             string error;
-            QGetOPCItem2(out error, LsOpcGroup, itemName, out item);	
+            int hr = QGetOPCItem2(out error, LsOpcGroup, itemName, out item);	
             try
 			{					
+                if (ErrorHandler.Failed(hr))
+                    throw new COMException(error, hr);
                 object value, quality, timestamp;
 				item.Read(
                     (int)OPCDataSource.OPCDevice,
@@ -1283,9 +1286,11 @@ namespace TORNERIA.OPC
         {
             OPCItem item;
             string error;
-            QGetOPCItem2(out error, LsOpcGroup, itemName, out item);
+            int hr = QGetOPCItem2(out error, LsOpcGroup, itemName, out item);
             try
             {					
+                if (ErrorHandler.Failed(hr))
+                    throw new COMException(error, hr);
                 item.Write(value); 
             }
             catch (System.Exception exc)
@@ -1419,7 +1424,7 @@ namespace TORNERIA.OPC
 
 
 
-        const string TAGS_REGEX = @"(^[a-zA-Z_][a-zA-Z0-9_]+)(.*)$";
+        const string TAGS_REGEX = @"(^[a-zA-Z_][a-zA-Z0-9_]*)(.*)$";
         const string TYPE_REGEX = @"(^[a-zA-Z_][a-zA-Z0-9_]+)(.*)$";
         const string ARRAY_REGEX = @".*\[[0-9]+\]$";
 
