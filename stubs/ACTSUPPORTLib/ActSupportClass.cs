@@ -1,5 +1,5 @@
 // Stand-in for MX Component's ActSupport control (a COM component that cannot be had here), used
-// on this machine in place of 001_ACTSUPPORTLib: it gives the texts of the ActLLT stand-in's
+// on this machine in place of src/ACTSUPPORTLib: it gives the texts of the ActLLT stand-in's
 // error codes. Not the vendor's code.
 using System.Collections.Generic;
 
