@@ -28,7 +28,7 @@ namespace TORNERIA.MX
 		int QEntryDeviceStatus(string szDeviceList, int lSize, int lMonitorCycle, ref int lplData);
 
 		[System.Runtime.InteropServices.DispId(11)]
-		TORNERIA.Base.MessageBoxVerbosity Verbosity { get; set; }
+		new TORNERIA.Base.MessageBoxVerbosity Verbosity { get; set; }
 
 		[System.Runtime.InteropServices.DispId(12)]
 		string ModuleName { get; }
@@ -72,7 +72,7 @@ namespace TORNERIA.MX
         /// This redeclares Verbosity from IDriverMX under a different DispId, 8 instead of 11.
         /// </summary>
         [System.Runtime.InteropServices.DispId(8)]
-        TORNERIA.Base.MessageBoxVerbosity Verbosity { get; set; }
+        new TORNERIA.Base.MessageBoxVerbosity Verbosity { get; set; }
     }
 
     /// <summary>

@@ -13,8 +13,8 @@ namespace TORNERIA.MX {
     public partial interface ILsDriverMX
     {
         #region System functions
-        string ModuleName { get; }
-        bool Connected { get; }
+        new string ModuleName { get; }
+        new bool Connected { get; }
         #endregion
 
         #region Connection
@@ -24,15 +24,15 @@ namespace TORNERIA.MX {
         #endregion
 
         #region Quoted from IActLLT
-        int QConnect(MxCpuType cpuType);
-        int QDisconnect();
-        int QEntryDeviceStatus(string deviceList, int length, int milliseconds, ref int data);
-        int QFreeDeviceStatus();
-        int QGetCpuType(out string szCpuName, out int lplCpuCode);
+        new int QConnect(MxCpuType cpuType);
+        new int QDisconnect();
+        new int QEntryDeviceStatus(string deviceList, int length, int milliseconds, ref int data);
+        new int QFreeDeviceStatus();
+        new int QGetCpuType(out string szCpuName, out int lplCpuCode);
         #endregion
 
         #region IDriverMX
-        int QDialogGetCpuType(out MxCpuType cpuType);
+        new int QDialogGetCpuType(out MxCpuType cpuType);
         #endregion
 
 

@@ -65,7 +65,7 @@ namespace TORNERIA.OPC
         /// Controls which results are also shown in a message box.
         /// </summary>
         [DispId(31)]
-        MessageBoxVerbosity Verbosity { get; set; }
+        new MessageBoxVerbosity Verbosity { get; set; }
 
         /// <summary>
         /// Each setter registers one callback delegate; the caller must keep it alive while the

@@ -38,7 +38,7 @@ namespace TORNERIA.OPC
         void LsWriteStringDevice(out string error, string itemNameStart, int nOffset, int nMaxBytesInAString, int nStrings, string dataType, IntPtr hBuffer, ref LsErrorCode nErrCode);
 
         [DispId(31)]
-        MessageBoxVerbosity Verbosity { get; set; }
+        new MessageBoxVerbosity Verbosity { get; set; }
         /// <summary>
         /// Applied as the access path for items added later.
         /// </summary>
