@@ -237,18 +237,18 @@ namespace TORNERIA.MX {
         /// </summary>
         public bool PseudoCheckDeviceExistence(string deviceType)
         {
-            var wv = this.Verbosity;
+            var savedVerbosity = this.Verbosity;
             Verbosity = MessageBoxVerbosity.SHOW_NOTHING;
             try
             {
                 int data;
                 var hr = GetDevice(deviceType + "0", out data);
-                Verbosity = wv;
+                Verbosity = savedVerbosity;
                 return hr == VSConstants.S_OK;
             }
             catch (Exception)
             {
-                Verbosity = wv;
+                Verbosity = savedVerbosity;
                 return false;
             }
         }
@@ -270,7 +270,6 @@ namespace TORNERIA.MX {
         /// </summary>
         protected int FillBitRangeDevice(int nFillValue, string deviceType, DeviceAddress start, DeviceAddress end)
         {
-            var numberingType = GetDeviceNumberingType(deviceType);
             for (var i = start ; i < end; ++i)
             {
                 // start and end count 32-bit blocks, not bits. Block i begins at bit i*32 and is
@@ -288,8 +287,6 @@ namespace TORNERIA.MX {
         /// </summary>
         protected int FillBitRangeDevice(ushort nFillValue, string deviceType, DeviceAddress start, DeviceAddress end)
         {
-            var numberingType = GetDeviceNumberingType(deviceType);
-
             for (var i = start ; i < end; ++i)
             {
                 // start and end count 16-bit blocks here, each written as a K4 group at bit i*16.
@@ -305,7 +302,7 @@ namespace TORNERIA.MX {
         protected int FillBitRangeDevice(bool bFill, string deviceType, DeviceAddress start, DeviceAddress end)
         {
             // -1 sets all 32 bits of each K8 block, and 0 clears them.
-            return FillBitRangeDevice(bFill ? (int)-1 : 0, deviceType, start, end);
+            return FillBitRangeDevice(bFill ? -1 : 0, deviceType, start, end);
         }
         protected int FillWordDevice(ushort nFillValue, string deviceType, DeviceAddress start, DeviceAddress end)
         {
@@ -336,25 +333,25 @@ namespace TORNERIA.MX {
         public int FillCX(string deviceTypeNoNumber, bool bFill, DeviceAddress end = 80)
         {
             var offvalue = bFill ? 1 : 0;
-            DeviceAddress value;
+            int value;
             // Device numbers here are always written in decimal, whatever the device's numbering
             // type, and SetDevice failures are not returned.
             for (int i = 0; i < end; ++i)
             {
                 var name = deviceTypeNoNumber + i.ToString();
                 SetDevice(name, offvalue);
-                var hr = GetDevice(name, out value);
+                GetDevice(name, out value);
             }
             return 0;
         }
         public int FillC(int nFill, DeviceAddress end = 16)
         {
-            DeviceAddress value;
+            int value;
             for (int i = 0; i < end; ++i)
             {
                 var name = "C" + i.ToString();
                 SetDevice(name, nFill);
-                var hr = GetDevice(name, out value);
+                GetDevice(name, out value);
             }
             return 0;
         }
@@ -522,7 +519,7 @@ namespace TORNERIA.MX {
             else if (bBitDevice)
                 deviceLength = byteLength * 8;
 
-            var nData = new DeviceAddress[deviceLength];
+            var nData = new int[deviceLength];
             //--------------------
             var nData8 = ByteArrayUtil.ToBytes(hBuffer, byteLength);
             // Unpacks the host bytes into one device value each, using the same layout
@@ -556,7 +553,7 @@ namespace TORNERIA.MX {
             else
             {
                 // On a failed SetDevice the loop stops, and later devices stay unwritten.
-                for (int i = 0; i < (int)deviceLength; ++i)
+                for (int i = 0; i < deviceLength; ++i)
                 {
                     var address = GetAddresses(addressT, deviceIndex+i, 1);
                     hr = SetDevice(address, nData[i]);
@@ -644,7 +641,6 @@ namespace TORNERIA.MX {
         /// </summary>
         string GetAddresses(string deviceType,  DeviceAddress nStart, int count)
         {
-            var decimalAddressing = DecimalAddressing_p(deviceType);
             var bitwiseRange = BitwiseRangeAddressableDevice_p(deviceType);
             var addresses = new StringBuilder();
             for (var i = 0; i < count; ++i)
@@ -652,15 +648,15 @@ namespace TORNERIA.MX {
                 if (i > 0)
                     addresses.Append("\n");
                 var address = nStart + (bitwiseRange ? i * 8 : i);
-                var number = GetDeviceName(deviceType, address);
-                if (BitwiseRangeAddressableDevice_p(deviceType))
-                    number = GetBitwiseRange(LsBufferLengthConstants.Word)+number;
-                addresses.Append(number);
+                var name = GetDeviceName(deviceType, address);
+                if (bitwiseRange)
+                    name = GetBitwiseRange(LsBufferLengthConstants.Word)+name;
+                addresses.Append(name);
             }
             return addresses.ToString();
         }
 
-        static void FillBitBuffer(IntPtr hBuffer, DeviceAddress[] datum)
+        static void FillBitBuffer(IntPtr hBuffer, int[] datum)
         {
             // Eight device bits make one byte. Any bits left over after the last full group of 8
             // are dropped.
@@ -679,7 +675,7 @@ namespace TORNERIA.MX {
             ByteArrayUtil.FillBytePtrBuffer(hBuffer, byteBuffer);
         }
 
-        static void FillByteBuffer(IntPtr hBuffer, DeviceAddress[] datum)
+        static void FillByteBuffer(IntPtr hBuffer, int[] datum)
         {
             var byteBuffer = new byte[datum.Length];
             for (int i = 0; i < datum.Length; ++i)
@@ -687,7 +683,7 @@ namespace TORNERIA.MX {
             ByteArrayUtil.FillBytePtrBuffer(hBuffer, byteBuffer);
         }
 
-        static void FillWordBuffer(IntPtr hBuffer, DeviceAddress[] datum)
+        static void FillWordBuffer(IntPtr hBuffer, int[] datum)
         {
             var byteBuffer = new byte[datum.Length * 2];
             for (int i = 0; i < datum.Length; ++i)

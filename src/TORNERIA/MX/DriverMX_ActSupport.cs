@@ -64,8 +64,7 @@ namespace TORNERIA.MX {
         }
         public override int ReadDeviceRandom(string szDeviceList, int lSize, out int lplData)
         {
-            var hr = base.ReadDeviceRandom(szDeviceList, lSize, out lplData); 
-            return ShowMessageOnDemand(hr);
+            return ShowMessageOnDemand(base.ReadDeviceRandom(szDeviceList, lSize, out lplData));
         }
         public override int ReadDeviceRandom2(string szDeviceList, int lSize, out short lpsData)
         {
@@ -103,8 +102,7 @@ namespace TORNERIA.MX {
         }
         public override int WriteDeviceRandom(string szDeviceList, int lSize, ref int lplData)
         {
-            var hr = base.WriteDeviceRandom(szDeviceList, lSize, ref lplData);
-            return ShowMessageOnDemand(hr);
+            return ShowMessageOnDemand(base.WriteDeviceRandom(szDeviceList, lSize, ref lplData));
         }
         public override int WriteDeviceRandom2(string szDeviceList, int lSize, ref short lpsData)
         {

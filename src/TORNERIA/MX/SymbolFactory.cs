@@ -19,7 +19,7 @@ namespace TORNERIA.MX
         /// The increment is not thread-safe, so two symbols created at the same time could get the
         /// same handle. The first handle is 1, so 0 never marks a real symbol.
         /// </summary>
-        protected static int CreateHandle() { return _counter = ++_counter; }
+        protected static int CreateHandle() { return ++_counter; }
 
         public int Handle { get; set; }
         public string Address { get; set; }      // MX address (X123.0, D50, etc.)
@@ -98,7 +98,7 @@ namespace TORNERIA.MX
         /// </summary>
         /// <param name="symbol"></param>
         /// <returns>if failed, it returns false.</returns>
-        public new bool Add(Symbol symbol)
+        public bool Add(Symbol symbol)
         {
             // Duplicates are found by handle only, so two symbols with the same address can both
             // be added this way.
