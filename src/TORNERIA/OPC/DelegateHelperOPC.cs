@@ -17,8 +17,7 @@ namespace TORNERIA.OPC
         {
             // The caller must keep the returned delegate and the native function alive for as long
             // as callbacks may fire.
-            var temp = Marshal.GetDelegateForFunctionPointer(func, typeof(T));
-            return temp as T;
+            return Marshal.GetDelegateForFunctionPointer(func, typeof(T)) as T;
         }
 
         /// <summary>

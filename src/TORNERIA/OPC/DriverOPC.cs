@@ -106,7 +106,7 @@ namespace TORNERIA.OPC
                     System.Threading.Thread.Sleep(100);
                 }
             }
-            catch (System.Exception exc)
+            catch (System.Exception)
             {
                 System.Diagnostics.Trace.WriteLine("");
                 throw;
@@ -237,17 +237,16 @@ namespace TORNERIA.OPC
             if (string.IsNullOrEmpty(branch))
                 return true;
             string[] split = branch.Split(new char[] { '.' });
-            string me = split[0];
-            string him = split.Length > 1 ? string.Join(".", split, 1, split.Length - 1) : "";
+            string first = split[0];
+            string rest = split.Length > 1 ? string.Join(".", split, 1, split.Length - 1) : "";
             
             // The branch list must be refreshed at each level before it is enumerated, because
             // MoveDown changes what the browser holds.
             browser.ShowBranches();
             foreach (var item in browser) {
-                if ((string)item == me) {
-                    browser.MoveDown(me);
-                    string currentPos = browser.CurrentPosition;
-                    return BrowserWalkTo(browser,him);
+                if ((string)item == first) {
+                    browser.MoveDown(first);
+                    return BrowserWalkTo(browser,rest);
                 }
             }
 
@@ -261,24 +260,14 @@ namespace TORNERIA.OPC
         /// </summary>
         public OPCAutomation.OPCBrowser CreateBrowserAt(string from)
         {
-            try
-            {
-                OPCAutomation.OPCBrowser browser = KepServer.CreateBrowser();
-                int organization = browser.Organization;
+            OPCAutomation.OPCBrowser browser = KepServer.CreateBrowser();
 
-                browser.MoveToRoot();
-                string currentPos = browser.CurrentPosition;
+            browser.MoveToRoot();
 
-                // walk the tree if from != ""
-                bool p = BrowserWalkTo(browser, from);
-                currentPos = browser.CurrentPosition;
+            // walk the tree if from != ""
+            bool found = BrowserWalkTo(browser, from);
 
-                return (p == true) ? browser : null;
-            }
-            catch (System.Exception)
-            {
-                throw;
-            }
+            return found ? browser : null;
         }
 
         public int QBrowserGetBranches(
@@ -345,29 +334,26 @@ namespace TORNERIA.OPC
             try
             {
                 OPCBrowser browser = CreateBrowserAt(from);
-                int p = browser.Count;
                 browser.ShowBranches();
-                p = browser.Count;
 
                 List<string> arr = new List<string>();
                 // Passing true flattens the tree, so fully qualified leaf names from all levels
                 // are listed.
                 browser.ShowLeafs(true);
-                p = browser.Count;
 
                 foreach (var key in browser)
                 {
-                    string nd = key.ToString();
+                    string name = key.ToString();
 
                     // Keeps only the leaf names whose first from.Length characters equal "from",
                     // compared case-sensitively. An empty "from" keeps everything.
                     if (string.Compare(from,
                         0,
-                        nd,
+                        name,
                         0,
                         from.Length) == 0)
                     {
-                        arr.Add(nd);
+                        arr.Add(name);
                     }
                 }
 
@@ -438,16 +424,16 @@ namespace TORNERIA.OPC
             // The IP is turned back into a host name first, because GetOPCServers is passed that
             // name.
             IPHostEntry hostEntry = Dns.GetHostEntry(ip);
-            string strRemoteHost = hostEntry.HostName.ToString();
-            List<string> arrayList = new List<string>();
+            string strRemoteHost = hostEntry.HostName;
+            List<string> servers = new List<string>();
 
             IEnumerable<string> serverList = ((Array)((IOPCAutoServer)this.KepServer).GetOPCServers(strRemoteHost)).Cast<string>();
             foreach (string s in serverList)
             {
-                arrayList.Add(s);
+                servers.Add(s);
             }
 
-            return arrayList;
+            return servers;
         }
 
         /// <summary>
@@ -576,8 +562,7 @@ namespace TORNERIA.OPC
             return VSConstants.E_NOTIMPL;
         }
 
-        //TEST code.
-        #region Callbackartifacts
+        #region Group event callbacks
 
         void KepGroup_AsyncWriteComplete(int TransactionID, int NumItems, ref Array ClientHandles, ref Array Errors)
         {
@@ -643,10 +628,10 @@ namespace TORNERIA.OPC
             {
                 // The custom delegate takes ref object, so each array is boxed into a local. Any
                 // replacement the handler assigns is not copied back.
-                object oClientHandles = (object)ClientHandles;
-                object oItemValues = (object)ItemValues;
-                object oQualities = (object)Qualities;
-                object oTimeStamps = (object)TimeStamps;
+                object oClientHandles = ClientHandles;
+                object oItemValues = ItemValues;
+                object oQualities = Qualities;
+                object oTimeStamps = TimeStamps;
                 GroupEventCustom_DataChangeEventHandler(
                     TransactionID,
                     NumItems,
@@ -839,7 +824,6 @@ namespace TORNERIA.OPC
                 Handles handles = GetItemHandles(group, itemName);
 
                 hItemServer = handles.ServerHandle;
-                int hItemClient = handles.ClientHandle;
                 
                 return VSConstants.S_OK;
             }
@@ -875,9 +859,9 @@ namespace TORNERIA.OPC
                 return VSConstants.E_INVALIDARG;
 
 
-            OPCGroup _theGroup = GroupDictionary[groupName];
+            OPCGroup group = GroupDictionary[groupName];
 
-            return QAddItemToGroup(out error, _theGroup, itemName, out hItemServer);
+            return QAddItemToGroup(out error, group, itemName, out hItemServer);
         }
 
 
@@ -936,8 +920,6 @@ namespace TORNERIA.OPC
         }
 
         #endregion
-
-        #region TEST
 
         #region LS
 
@@ -1418,7 +1400,7 @@ namespace TORNERIA.OPC
             }
         }
 
-        #region WIP Organization
+        #region Tag generation
 
 
 
@@ -1466,8 +1448,6 @@ namespace TORNERIA.OPC
             }
 
             Match rgxMatch = Regex.Match(item, TAGS_REGEX);
-            int length = rgxMatch.Groups.Count;
-            string g0 = rgxMatch.Groups[0].Value;
             string g1 = rgxMatch.Groups[1].Value;
             string g2 = rgxMatch.Groups[2].Value;
 
@@ -1502,8 +1482,6 @@ namespace TORNERIA.OPC
             }
 
             Match rgxMatch = Regex.Match(typedef, TYPE_REGEX);
-            int length = rgxMatch.Groups.Count;
-            string g0 = rgxMatch.Groups[0].Value;
             string g1 = rgxMatch.Groups[1].Value;
             string g2 = rgxMatch.Groups[2].Value;
 
@@ -1581,49 +1559,43 @@ namespace TORNERIA.OPC
                 }
             }
 
-            //
-            // step 1
-            //
             string varName;
             // Item indices are split on '[' and ']' only, while type bounds are also split on ','.
             // So the address form is "X[1][2]" and the type form is "INT[3,4]".
-            List<int> vecDimensions1 = ParseItemDimensions(startItem, out varName);
+            List<int> vecStartIndices = ParseItemDimensions(startItem, out varName);
             string typeStr;
-            List<int> vecDimensions2 = ParseTypeDimensions(dimensionedType, out typeStr);
-            //
-            // step 2
-            //
-            if (vecDimensions1.Count != vecDimensions2.Count)
+            List<int> vecBounds = ParseTypeDimensions(dimensionedType, out typeStr);
+            if (vecStartIndices.Count != vecBounds.Count)
             {
                 throw new AddressException("Array of Address specification error.");
             }
 
-            int nDimenstions = vecDimensions1.Count;
-            for (int i = 0; i < nDimenstions; i++)
+            int nDimensions = vecStartIndices.Count;
+            for (int i = 0; i < nDimensions; i++)
             {
                 // The bound check uses the start indices before nOffset is added. The offset
                 // itself is never checked against the bound.
-                if (vecDimensions1[i] >= vecDimensions2[i])
+                if (vecStartIndices[i] >= vecBounds[i])
                 {
                     throw new AddressException("Array bound of Address specification error.");
                 }
             }
 
             // Works on a copy, so the parsed start indices stay unchanged.
-            List<int> vecTarget = new List<int>(vecDimensions1);
+            List<int> vecTarget = new List<int>(vecStartIndices);
 
             StringBuilder sb;
             for (int i = 0; i < nItems; i++)
             {
                 // reconstruct
                 sb = new StringBuilder(varName);
-                for (int j = 0; j < nDimenstions; j++)
+                for (int j = 0; j < nDimensions; j++)
                 {
                     sb.Append("[");
                     // nOffset is added only to the last index when the address is printed. The
                     // odometer keeps counting without it. Example: with nOffset 1, the start
                     // [1][2] is emitted as "[1][3]".
-                    if (j == (nDimenstions - 1))
+                    if (j == (nDimensions - 1))
                         sb.Append(vecTarget[j] + nOffset);
                     else
                         sb.Append(vecTarget[j]);   // only n-1 index can be combined in OPC composite tag ...
@@ -1642,7 +1614,7 @@ namespace TORNERIA.OPC
                 // wrapped past its bound. That is only allowed right after the last requested
                 // item. Anywhere earlier it means the request runs past the end of the declared
                 // array, so the method throws.
-                if (false == IncrementMultiDimension(vecTarget, vecDimensions2))
+                if (false == IncrementMultiDimension(vecTarget, vecBounds))
                 {
                     if (i == (nItems - 1))
                     {
@@ -1755,7 +1727,7 @@ namespace TORNERIA.OPC
             if (LsDataType.twosComplement0 == eType ||
                 LsDataType.twosComplement1 == eType)
             {
-                obj = (System.SByte)Convert.ToSByte(obj);
+                obj = Convert.ToSByte(obj);
             }
         }
 
@@ -1778,24 +1750,24 @@ namespace TORNERIA.OPC
                 GroupEventRaw_AsyncCancelComplete(
                     369);
 
-            Array clientHandles = (Array)(new string[] { "hello", "world" });
-            Array itemValues = (Array)(new object[] { 13, 14, 15 });
-            Array qualities = (Array)(new object[] { 1, 2, 3333 });
-            Array timestamps = (Array)(new object[] { 11111, 2, 3 });
+            Array clientHandles = new string[] { "hello", "world" };
+            Array itemValues = new object[] { 13, 14, 15 };
+            Array qualities = new object[] { 1, 2, 3333 };
+            Array timestamps = new object[] { 11111, 2, 3 };
 
             if (null != GroupEventCustom_DataChangeEventHandler)
             {
-                object oCH = (object)clientHandles;
-                object oIV = (object)itemValues;
-                object oQ = (object)qualities;
-                object oTS = (object)timestamps;
+                object oClientHandles = clientHandles;
+                object oItemValues = itemValues;
+                object oQualities = qualities;
+                object oTimeStamps = timestamps;
                 GroupEventCustom_DataChangeEventHandler(
                     369,
                     200,
-                    ref oCH,
-                    ref oIV,
-                    ref oQ,
-                    ref oTS);
+                    ref oClientHandles,
+                    ref oItemValues,
+                    ref oQualities,
+                    ref oTimeStamps);
             }
 
             if (null != GroupEventRaw_DataChangeEventHandler)
@@ -1868,7 +1840,7 @@ namespace TORNERIA.OPC
             DelegateTesterSystemArrayAsVariant callback)
         {
             Array val = new string[] { "array of", "strings" };
-            object oVal = (object)val;
+            object oVal = val;
             callback(ref oVal);
             return VSConstants.S_OK;
         }
@@ -1883,7 +1855,5 @@ namespace TORNERIA.OPC
 
         #endregion TEST
         #endregion LS
-
-        #endregion TEST
     }
 }

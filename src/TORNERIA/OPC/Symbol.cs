@@ -99,9 +99,9 @@ namespace TORNERIA.OPC
             if (count > 0)
                 return null;
 
-            var temp = Symbol.CreateSymbol(address);
-            this.Add(temp.Handle, temp);
-            return temp;
+            var symbol = Symbol.CreateSymbol(address);
+            this.Add(symbol.Handle, symbol);
+            return symbol;
         }
     }
 }
