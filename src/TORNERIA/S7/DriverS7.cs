@@ -152,7 +152,7 @@ namespace TORNERIA.S7
             var trace = new System.Diagnostics.StackTrace(0, true);
             // Frame 1 is the caller, so the caption names the public method that failed, e.g.
             // "QConnect".
-            string stackItem = trace.GetFrames()[1].GetMethod().Name;
+            string methodName = trace.GetFrames()[1].GetMethod().Name;
 
             // 성공하면서 진행여부 메세지가 주어진 경우
             if( hr == LSP_S_OK )
@@ -161,7 +161,7 @@ namespace TORNERIA.S7
                 {
                     if( messageProgress != null )
                     {
-                        System.Windows.Forms.MessageBox.Show(messageProgress, stackItem);
+                        System.Windows.Forms.MessageBox.Show(messageProgress, methodName);
                     }
                 }
             }
@@ -180,13 +180,13 @@ namespace TORNERIA.S7
                     {
                         System.Windows.Forms.MessageBox.Show(
                             "Some problem for COM interfaces."
-                            , stackItem);
+                            , methodName);
 
                         return hr;
                     }
 
                     // hr 에 대한 진행여부 문자열을 얻은 경우
-                    var caption = string.Format("{0}()@{1}", stackItem, this.ModuleName);
+                    var caption = string.Format("{0}()@{1}", methodName, this.ModuleName);
                     System.Windows.Forms.MessageBox.Show(errorstring, caption);
                 }
             }
@@ -505,7 +505,7 @@ namespace TORNERIA.S7
                 return (int)m_nErrCode;
             }
 
-            return 0;
+            return LSP_S_OK;
         }
 
         private static void ClearError()
@@ -521,29 +521,29 @@ namespace TORNERIA.S7
             {
                 m_errorCodeBook = new Dictionary<uint, Tuple<string, string>>();
 
-                m_errorCodeBook.Add((uint)2147746309, new Tuple<string, string>("PS_E_BADBITNDX", "Bit index is invalid"));
-                m_errorCodeBook.Add((uint)2147746306, new Tuple<string, string>("PS_E_BADBYTECOUNT", "Size of data array is invalid for given start byte index"));
-                m_errorCodeBook.Add((uint)2147746305, new Tuple<string, string>("PS_E_BADBYTENDX", "Byte index is invalid"));
-                m_errorCodeBook.Add((uint)2147746310, new Tuple<string, string>("PS_E_BADTYPE", "Invalid data type"));
-                m_errorCodeBook.Add((uint)2147746311, new Tuple<string, string>("PS_E_INVALIDCALLBACK", "Invalid callback"));
-                m_errorCodeBook.Add((uint)2147746312, new Tuple<string, string>("PS_E_INVALIDDISPATCH", "Invalid dispatch"));
-                m_errorCodeBook.Add((uint)2147746323, new Tuple<string, string>("PS_E_INVALIDINPUT", "Invalid input"));
-                m_errorCodeBook.Add((uint)2147746315, new Tuple<string, string>("PS_E_INVALIDSCANTYPE", "Invalid scan type, must be one of the ScanModeConstansts"));
-                m_errorCodeBook.Add((uint)2147746324, new Tuple<string, string>("PS_E_MAXINSTANCE", "Maximum number of open S7-PLCSIM instances reached"));
-                m_errorCodeBook.Add((uint)2147746316, new Tuple<string, string>("PS_E_MODENOTPOSSIBLE", "S7-PLCSIM could not set the specified operating mode"));
-                m_errorCodeBook.Add((uint)2147746319, new Tuple<string, string>("PS_E_NOTALLREADSWORKED", "Not all read operations were successful"));
-                m_errorCodeBook.Add((uint)2147746320, new Tuple<string, string>("PS_E_NOTALLWRITESWORKED", "Not all write operations were successful"));
-                m_errorCodeBook.Add((uint)2147746321, new Tuple<string, string>("PS_E_NOTCONNECTED", "S7ProSim is not connected to S7-PLCSIM"));
-                m_errorCodeBook.Add((uint)2147746317, new Tuple<string, string>("PS_E_NOTIFICATION_EXIST", "S7ProSim is already registered for notification"));
-                m_errorCodeBook.Add((uint)2147746313, new Tuple<string, string>("PS_E_NOTREGISTERED", "S7ProSim is not registered for callbacks from S7-PLCSIM"));
-                m_errorCodeBook.Add((uint)2147746314, new Tuple<string, string>("PS_E_NOTSINGLESCAN", "Single scan program execution is not set in S7-PLCSIM"));
-                m_errorCodeBook.Add((uint)2147746318, new Tuple<string, string>("PS_E_PLCNOTRUNNING", "S7-PLCSIM is not running"));
-                m_errorCodeBook.Add((uint)2147746322, new Tuple<string, string>("PS_E_POWEROFF", "S7-PLCSIM is powered off"));
-                m_errorCodeBook.Add((uint)2147746307, new Tuple<string, string>("PS_E_READFAILED", "Read operation failed"));
-                m_errorCodeBook.Add((uint)2147746308, new Tuple<string, string>("PS_E_WRITEFAILED", "Write operation failed"));
-                m_errorCodeBook.Add((uint)2147500037, new Tuple<string, string>("E_FAIL", "Unspecified error"));
-                m_errorCodeBook.Add((uint)2147516418, new Tuple<string, string>("E_INVALID_STATE", "Invalid state"));
-                m_errorCodeBook.Add((uint)2147680515, new Tuple<string, string>("STG_E_CANTSAVE", "Cannot save"));
+                m_errorCodeBook.Add(2147746309, new Tuple<string, string>("PS_E_BADBITNDX", "Bit index is invalid"));
+                m_errorCodeBook.Add(2147746306, new Tuple<string, string>("PS_E_BADBYTECOUNT", "Size of data array is invalid for given start byte index"));
+                m_errorCodeBook.Add(2147746305, new Tuple<string, string>("PS_E_BADBYTENDX", "Byte index is invalid"));
+                m_errorCodeBook.Add(2147746310, new Tuple<string, string>("PS_E_BADTYPE", "Invalid data type"));
+                m_errorCodeBook.Add(2147746311, new Tuple<string, string>("PS_E_INVALIDCALLBACK", "Invalid callback"));
+                m_errorCodeBook.Add(2147746312, new Tuple<string, string>("PS_E_INVALIDDISPATCH", "Invalid dispatch"));
+                m_errorCodeBook.Add(2147746323, new Tuple<string, string>("PS_E_INVALIDINPUT", "Invalid input"));
+                m_errorCodeBook.Add(2147746315, new Tuple<string, string>("PS_E_INVALIDSCANTYPE", "Invalid scan type, must be one of the ScanModeConstansts"));
+                m_errorCodeBook.Add(2147746324, new Tuple<string, string>("PS_E_MAXINSTANCE", "Maximum number of open S7-PLCSIM instances reached"));
+                m_errorCodeBook.Add(2147746316, new Tuple<string, string>("PS_E_MODENOTPOSSIBLE", "S7-PLCSIM could not set the specified operating mode"));
+                m_errorCodeBook.Add(2147746319, new Tuple<string, string>("PS_E_NOTALLREADSWORKED", "Not all read operations were successful"));
+                m_errorCodeBook.Add(2147746320, new Tuple<string, string>("PS_E_NOTALLWRITESWORKED", "Not all write operations were successful"));
+                m_errorCodeBook.Add(2147746321, new Tuple<string, string>("PS_E_NOTCONNECTED", "S7ProSim is not connected to S7-PLCSIM"));
+                m_errorCodeBook.Add(2147746317, new Tuple<string, string>("PS_E_NOTIFICATION_EXIST", "S7ProSim is already registered for notification"));
+                m_errorCodeBook.Add(2147746313, new Tuple<string, string>("PS_E_NOTREGISTERED", "S7ProSim is not registered for callbacks from S7-PLCSIM"));
+                m_errorCodeBook.Add(2147746314, new Tuple<string, string>("PS_E_NOTSINGLESCAN", "Single scan program execution is not set in S7-PLCSIM"));
+                m_errorCodeBook.Add(2147746318, new Tuple<string, string>("PS_E_PLCNOTRUNNING", "S7-PLCSIM is not running"));
+                m_errorCodeBook.Add(2147746322, new Tuple<string, string>("PS_E_POWEROFF", "S7-PLCSIM is powered off"));
+                m_errorCodeBook.Add(2147746307, new Tuple<string, string>("PS_E_READFAILED", "Read operation failed"));
+                m_errorCodeBook.Add(2147746308, new Tuple<string, string>("PS_E_WRITEFAILED", "Write operation failed"));
+                m_errorCodeBook.Add(2147500037, new Tuple<string, string>("E_FAIL", "Unspecified error"));
+                m_errorCodeBook.Add(2147516418, new Tuple<string, string>("E_INVALID_STATE", "Invalid state"));
+                m_errorCodeBook.Add(2147680515, new Tuple<string, string>("STG_E_CANTSAVE", "Cannot save"));
             }
         }
 
@@ -570,9 +570,9 @@ namespace TORNERIA.S7
                 System.Diagnostics.StackTrace trace = new System.Diagnostics.StackTrace(0, true);
                 // Frame 4 is taken to be the public Q method several calls above the callback; a
                 // change in call depth changes which name is shown.
-                string stackItem = trace.GetFrames()[4].GetMethod().Name;
+                string methodName = trace.GetFrames()[4].GetMethod().Name;
 
-                var caption = string.Format("{0}()@{1}", stackItem, controlEngine);
+                var caption = string.Format("{0}()@{1}", methodName, controlEngine);
 
                 var msg = string.Format("Error Code = {0}({1})\n\n{2}", error, m_strErrCode, m_strErrDescription);
 
@@ -660,13 +660,12 @@ namespace TORNERIA.S7
             }
             else // M
             {
-                var length = byteLength;
-                var address_ = byteIndex;
-                for (var i = 0; i < length; i++)
+                var flagByte = byteIndex;
+                for (var i = 0; i < byteLength; i++)
                 {
                     data = (byte)0;
 
-                    hr = this.QReadFlagValue(address_, 0, PointDataTypeConstants.S7EMU_PTDT_BYTE, ref data);
+                    hr = this.QReadFlagValue(flagByte, 0, PointDataTypeConstants.S7EMU_PTDT_BYTE, ref data);
                     // The first failed flag stops the read, and its hr is the result.
                     if( hr != LSP_S_OK )
                         break;
@@ -674,7 +673,7 @@ namespace TORNERIA.S7
                     // hBuffer is advanced only by whatever FillBytePtrBufferWithObject returns.
                     hBuffer = global::Base.Utility.ByteArrayUtil.FillBytePtrBufferWithObject(hBuffer, data);
 
-                    ++address_;
+                    ++flagByte;
                 }
             }
             
@@ -709,22 +708,21 @@ namespace TORNERIA.S7
             }
             else // map M
             {
-                var length = byteLength;
-                var address_ = byteIndex;
-                for( var i = 0; i < length; i++ )
+                var flagByte = byteIndex;
+                for( var i = 0; i < byteLength; i++ )
                 {
-                    object data_o = DriverBase.CreateObjectWithBuffer( LsBufferLengthConstants.BYTE1, hBuffer );
+                    object data = DriverBase.CreateObjectWithBuffer( LsBufferLengthConstants.BYTE1, hBuffer );
 
-                    hr = this.QWriteFlagValue(address_, 0, ref data_o);
+                    hr = this.QWriteFlagValue(flagByte, 0, ref data);
                     // The first failed flag stops the write, and its hr is the result.
                     if( hr != LSP_S_OK )
                         break;
 
                     // Advance one byte per flag written, e.g. byteLength 3 from M10 writes M10,
                     // M11, M12.
-                    hBuffer = new IntPtr(hBuffer.ToInt64() + 1);
+                    hBuffer = hBuffer.IncrementIntPtr(1);
 
-                    ++address_;
+                    ++flagByte;
                 }
             }
 
@@ -798,22 +796,17 @@ namespace TORNERIA.S7
             , ref LsErrorCode nErrCode)
         {
             nErrCode = LsErrorCode.NoError;
-            // Despite the name dst, this walks the caller's source buffer.
-            byte* dst = (byte*)hBuffer;
-
-            IntPtr tmp = new IntPtr();
+            byte* src = (byte*)hBuffer;
 
             // 2Byte 씩 복사
             for( var i = 0; i < (length / 2); i++ )
             {
-                tmp = (IntPtr)dst;
-
                 // Each pair of bytes is written at byteIndex, byteIndex+2, ...; e.g. length 5
-                // writes three pairs? no: two pairs at +0 and +2, then one byte at +4.
-                object data = DriverBase.CreateObjectWithBuffer( LsBufferLengthConstants.DWORD1, tmp );
+                // writes two pairs at +0 and +2, then one byte at +4.
+                object data = DriverBase.CreateObjectWithBuffer( LsBufferLengthConstants.DWORD1, (IntPtr)src );
 
                 // point to next source 2Byte
-                dst += 2;
+                src += 2;
 
                 hr = this.QWriteDataBlockValue(blockIndex, byteIndex + (i * 2), 0, ref data);
                 if (hr != LSP_S_OK)
@@ -826,7 +819,7 @@ namespace TORNERIA.S7
             // For odd lengths the last byte goes out as a single byte.
             if ( (length % 2) != 0 )
             {
-                object data = *dst;
+                object data = *src;
 
                 hr = QWriteDataBlockValue(blockIndex, byteIndex + length - 1, 0, ref data);
                 if (hr != LSP_S_OK)
@@ -848,7 +841,7 @@ namespace TORNERIA.S7
         #endregion
     }
 
-    #region model_1
+    #region S7ProSim
     public partial class DriverS7:
         S7ProSimClass
     {

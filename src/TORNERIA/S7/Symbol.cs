@@ -64,16 +64,16 @@ namespace TORNERIA.S7
         /// </summary>
         public static Symbol CreateSymbol( string address )
         {
-            var splited = address.Split('.');
+            var split = address.Split('.');
 
             // Throws IndexOutOfRangeException when the part before the first dot is empty, e.g.
             // ".3".
-            if( splited[0][0] == 'Q' )
+            if( split[0][0] == 'Q' )
             {
                 return new SymbolQ(address);
             }
 
-            if( splited[0][0] == 'M' )
+            if( split[0][0] == 'M' )
             {
                 return new SymbolM(address);
             }
@@ -92,12 +92,12 @@ namespace TORNERIA.S7
         {
             this.DataType = PointDataTypeConstants.S7EMU_PTDT_BYTE;
 
-            var splited = address.Split('.');
+            var split = address.Split('.');
 
-            this.ByteIndex = Convert.ToInt32(splited[0].Remove(0, 1));
-            if( splited.Count() > 1 )
+            this.ByteIndex = Convert.ToInt32(split[0].Remove(0, 1));
+            if( split.Count() > 1 )
             {
-                this.BitIndex = Convert.ToInt32(splited[1]);
+                this.BitIndex = Convert.ToInt32(split[1]);
                 this.DataType = PointDataTypeConstants.S7EMU_PTDT_BOOL;
             }
         }
@@ -139,12 +139,12 @@ namespace TORNERIA.S7
         {
             DataType = PointDataTypeConstants.S7EMU_PTDT_BYTE;
 
-            var splited = address.Split('.');
+            var split = address.Split('.');
 
-            ByteIndex = Convert.ToInt32(splited[0].Remove(0, 1));
-            if( splited.Count() > 1 )
+            ByteIndex = Convert.ToInt32(split[0].Remove(0, 1));
+            if( split.Count() > 1 )
             {
-                BitIndex = Convert.ToInt32(splited[1]);
+                BitIndex = Convert.ToInt32(split[1]);
                 DataType = PointDataTypeConstants.S7EMU_PTDT_BOOL;
             }
         }
