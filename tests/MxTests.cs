@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Windows.Forms;
+using ACTLLTLib;
 using Microsoft.VisualStudio;
 using TORNERIA.Base;
 using TORNERIA.MX;
@@ -207,7 +208,7 @@ namespace TORNERIA.Tests
         public void VendorErrorStringsComeFromTheSupportControl()
         {
             string text;
-            Assert.Equal(LsErrorCode.NoError, _driver.LsGetVendorSpecificErrorString(0x01802021, out text));
+            Assert.Equal(LsErrorCode.NoError, _driver.LsGetVendorSpecificErrorString(ActLLTClass.ErrorSize, out text));
             Assert.Contains("Size error", text);
             Assert.Equal(LsErrorCode.VendorSpecificFailure, _driver.LsGetVendorSpecificErrorString(12345, out text));
         }
@@ -246,7 +247,7 @@ namespace TORNERIA.Tests
 
             User.Forget();
             driver.Verbosity = MessageBoxVerbosity.SHOW_ALL;
-            Assert.Equal(0x01802031, driver.SetCpuStatus(7));
+            Assert.Equal(ActLLTClass.ErrorParameter, driver.SetCpuStatus(7));
             Assert.True(User.Saw("Parameter error"));
             Assert.NotEqual(0, driver.GetDevice("Q5", out number));
             Assert.True(User.Saw("Device error"));
